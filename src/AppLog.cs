@@ -169,7 +169,7 @@ namespace TravelGallery
                 }
                 catch { }
                 _os = os;
-                return "Travel Gallery serwer 1.0.47" + (Licence.FromSource ? " (ze źródeł)" : "") + ", " + os + (Environment.Is64BitProcess ? ", 64-bit" : ", 32-bit") + ", .NET " + Environment.Version + ", RAM " + ramMb + " MB, " + Environment.ProcessorCount + " rdzeni, język " + CultureInfo.CurrentUICulture.Name;
+                return "Travel Gallery serwer " + AppVersion.Current + (Licence.FromSource ? " (ze źródeł)" : "") + ", " + os + (Environment.Is64BitProcess ? ", 64-bit" : ", 32-bit") + ", .NET " + Environment.Version + ", RAM " + ramMb + " MB, " + Environment.ProcessorCount + " rdzeni, język " + CultureInfo.CurrentUICulture.Name;
             }
         }
 
@@ -249,7 +249,7 @@ namespace TravelGallery
                 }
             }
             var w = new JsonWriter(log.Length + 512);
-            w.Obj().Prop("v", 1).Prop("app", "windows").Prop("n", n).Prop("ok", ok).Prop("crash", crash).Prop("start", start).Prop("end", now).Prop("first", first).Prop("ver", "1.0.47" + (Licence.FromSource ? "-src" : "")).Prop("os", OsText()).Prop("log", log.ToString()).EndObj();
+            w.Obj().Prop("v", 1).Prop("app", "windows").Prop("n", n).Prop("ok", ok).Prop("crash", crash).Prop("start", start).Prop("end", now).Prop("first", first).Prop("ver", AppVersion.Current + (Licence.FromSource ? "-src" : "")).Prop("os", OsText()).Prop("log", log.ToString()).EndObj();
             return w.ToString();
         }
 

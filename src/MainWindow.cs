@@ -957,12 +957,12 @@ public class MainWindow : Form {
         _balloonUpdate = true;
         _tray.ShowBalloonTip(10000, L.FU("Dostępna nowa wersja galerii: {0}", v),
             L.FU("Masz wersję {0}. Kliknij, żeby otworzyć stronę pobierania.",
-                AppVersion.IsRelease ? "1.0.30" : L.U("ze źródeł")), ToolTipIcon.Info);
+                AppVersion.IsRelease ? AppVersion.Current : L.U("ze źródeł")), ToolTipIcon.Info);
     }
 
     void UpdateText() {
         if (_lUpdate == null) return;
-        string ver = AppVersion.IsRelease ? L.FU("wersja {0}", "1.0.30") : L.U("wersja ze źródeł");
+        string ver = AppVersion.IsRelease ? L.FU("wersja {0}", AppVersion.Current) : L.U("wersja ze źródeł");
         string line, link;
         if (Updates.Checking) { line = ver + " · " + L.U("sprawdzam…"); link = ""; }
         else if (Updates.UpdateAvailable) {

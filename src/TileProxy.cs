@@ -1,479 +1,1082 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
-namespace TravelGallery {
+namespace TravelGallery
+{
+    public static class TileProxy
+    {
+        private const long MaxBytes = 5L * 1024 * 1024 * 1024;
 
-// Caches map tiles (OpenStreetMap and friends) so the map opens instantly and
-// keeps working offline. Tiles live in cache/tiles/<provider>-<rev>/<z>/<x>/<y>.
-// The provider list is tiles.json in the cache, refreshed every six hours from
-// tiles.php, with the bundled tiles-default.json as the fallback when there is
-// none yet. The revision names the folder, so an edited url or style cannot
-// collide with tiles an older revision wrote. Older revisions are not deleted
-// on the spot; their tiles age out through pruning.
-public static class TileProxy {
-    private class Provider {
-        public string Id, Name, NameEn, Url, Attr, Rev;
-        public int MaxNative;
-        public bool DimMap, Map;
-    }
+        private const string UserAgent = "TravelGallery (Windows)";
 
-    private static string Dir { get { return Path.Combine(Cfg.CacheDir, "tiles"); } }
-    private static string ListFile { get { return Path.Combine(Cfg.CacheDir, "tiles.json"); } }
-    private static string ListUrl { get { return SiteBase + "/tiles.php"; } }
-    internal static string SiteBase {
-        get {
-          AppConfig c = null;
-          if (Program.ExePath != null) c = AppConfig.Load();
-          string s = (c != null && !string.IsNullOrEmpty(c.Site)) ? c.Site
-            : "https://gallery.talravo.com";
-          return s.TrimEnd('/');
+        private const int ProxyFails = 3;
+        private const long FailWindowMs = 10000L;
+        private const long ProbeMs = 60000L;
+        private const int ProxyTimeoutMs = 8000;
+        private const int DirectTimeoutMs = 5000;
+        private const int HedgeMs = 2500;
+
+        private static long _written;
+        private static int _pruning;
+
+        private static System.Threading.Timer _timer;
+
+        private static long _tried;
+
+        private static int _refreshing;
+
+        private static volatile bool _siteOk;
+
+        private static System.Collections.Generic.Dictionary<string, long> _folders;
+
+        private static long _size = -1L;
+        private static readonly TimeSpan Every = TimeSpan.FromHours(6);
+        private static volatile List<Provider> _list = new List<Provider>();
+        private static readonly Semaphore Net = new Semaphore(12, 12);
+        private static Dictionary<string, Provider> _builtin = new Dictionary<string, Provider>();
+        private static string _proxyPrefix = "";
+        private static readonly Dictionary<string, ProxyState> _px = new Dictionary<string, ProxyState>();
+        private static readonly byte[] Blank = MakeBlank();
+        private static long _onlineAt = long.MinValue;
+        private static bool _online = true;
+        private static readonly object StatLock = new object();
+        private static readonly Dictionary<string, Counters> _counters = new Dictionary<string, Counters>();
+
+        private static string Dir
+        {
+            get { return Path.Combine(Cfg.CacheDir, "tiles"); }
         }
-    }
-    // Cache cap. Files written from outside can push the folder past it, so
-    // the size is the figure from the last full scan, refreshed every six
-    // hours. -1 until the first scan.
-    private const long MaxBytes = 5L << 30;
-    // What this instance has put in since the last scan, so writes that go
-    // past the cap kick off a prune.
-    private static long _written;
-    private static int _pruning;
-    private static long _size = -1;
-    private static readonly TimeSpan Every = TimeSpan.FromHours(6);
-    private static System.Threading.Timer _timer;
-    private const string UserAgent = "TravelGallery (Windows)";
 
-    private static volatile List<Provider> _list = new List<Provider>();
-    private static readonly Semaphore Net = new Semaphore(6, 6);
-    private static long _tried;
-    private static int _refreshing;
-
-    // Per-provider counts for this run, and folder sizes from the last scan,
-    // for the admin page.
-    private class Counters { public long Requests, Hits, Fetches, Failed; }
-    private static readonly Dictionary<string, Counters> _counters =
-        new Dictionary<string, Counters>();
-    private static readonly object StatLock = new object();
-    private static Dictionary<string, long> _folders;
-    public class Stat { public string Name;
-      public long Bytes, Requests, Hits, Fetches, Failed; }
-
-    public static void Start() {
-      if (_timer != null) return;
-      // The default of two connections per host would make parallel tile
-      // loads queue up behind each other.
-      if (ServicePointManager.DefaultConnectionLimit < 8)
-        ServicePointManager.DefaultConnectionLimit = 8;
-      // A corrupt or unreadable tiles.json is ignored here; the six-hour timer replaces it on the
-      // first successful refresh.
-      try { if (File.Exists(ListFile)) _list = Parse(File.ReadAllText(ListFile, Encoding.UTF8)); }
-      catch {}
-      // The bundled list is used only when no tiles.json exists at all, so a saved list that
-      // parses to zero providers is kept as it is.
-      if (_list.Count == 0 && !File.Exists(ListFile)) {
-        try { _list = Parse(BuiltIn()); } catch (Exception ex) { Logger.Warn("tiles-default.json: "+ex.Message); }
-      }
-      // A due time of zero runs the first refresh and scan at once, which also sets _size from -1
-      // to a real figure.
-      _timer = new System.Threading.Timer(delegate { Tick(); }, null,
-          TimeSpan.Zero, Every);
-    }
-
-    // Beside the EXE when it ships with one (an unpacked run, or the installed
-    // build), else the copy compiled into the EXE.
-    private static string BuiltIn() {
-      byte[] b = Cfg.WebDir != null
-          ? File.ReadAllBytes(Path.Combine(Cfg.WebDir, "vendor", "tiles-default.json"))
-          : WebFiles.Get("vendor/tiles-default.json");
-      if (b == null) throw new FileNotFoundException("vendor/tiles-default.json");
-      return Encoding.UTF8.GetString(b);
-    }
-
-    private static void Tick() { TryRefresh(); TryPrune(); }
-
-    // Skipped while another prune is running.
-    private static void TryPrune() {
-      if (Interlocked.CompareExchange(ref _pruning, 1, 0) != 0) return;
-      // Cleared before the scan starts, so bytes written while it runs count toward the next
-      // trigger and are not lost.
-      Interlocked.Exchange(ref _written, 0);
-      try {
-        var folders = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
-        // The scan's total replaces the running figure, and the folder map handed to the admin
-        // page is a fresh one built by this scan.
-        Interlocked.Exchange(ref _size, Prune(Dir, MaxBytes, folders));
-        lock (StatLock) _folders = folders;
-      } catch (Exception ex) { Logger.Warn("tiles cache: "+ex.Message); }
-      finally { Interlocked.Exchange(ref _pruning, 0); }
-    }
-
-    // At most every 10 minutes.
-    private static void TryRefresh() {
-      long now = DateTime.UtcNow.Ticks;
-      // The timestamp is stored before Refresh runs, so a failed fetch also waits the full ten
-      // minutes before the next try.
-      if (now - Interlocked.Read(ref _tried) < TimeSpan.TicksPerMinute * 10) return;
-      if (Interlocked.CompareExchange(ref _refreshing, 1, 0) != 0) return;
-      Interlocked.Exchange(ref _tried, now);
-      try { Refresh(); }
-      catch (Exception ex) { Logger.Warn("tiles.php: "+ex.Message); }
-      finally { Interlocked.Exchange(ref _refreshing, 0); }
-    }
-
-    // Validates before replacing, so a broken server reply keeps the good list.
-    private static void Refresh() {
-      Updates.EnableTls12();
-      HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ListUrl);
-      req.Timeout = 8000; req.ReadWriteTimeout = 8000;
-      req.UserAgent = UserAgent;
-      req.Accept = "application/json";
-      string txt;
-      using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
-      using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-        txt = r.ReadToEnd();
-      // Parse throws on a reply without a providers list, which leaves both _list and tiles.json
-      // untouched.
-      var parsed = Parse(txt);
-      // The in-memory list switches first; if the disk write below fails, this run still uses the
-      // new list, and the next start reads the old file.
-      _list = parsed;
-      string tmp = ListFile + ".tmp";
-      // Writing to a temp file and moving it means a crash mid-write never leaves a half-written
-      // tiles.json.
-      File.WriteAllText(tmp, txt, new UTF8Encoding(false));
-      if (File.Exists(ListFile)) File.Delete(ListFile);
-      File.Move(tmp, ListFile);
-    }
-
-    private static List<Provider> Parse(string json) {
-      Dictionary<string, object> o = Json.ParseObj(json);
-      if (o == null || Json.Get(o, "providers") == null)
-        throw new InvalidDataException("no providers list");
-      var list = new List<Provider>();
-      foreach (var d in Json.GetObjList(o, "providers")) {
-        Provider p = new Provider();
-        p.Id = Json.GetStr(d, "id", ""); p.Url = Json.GetStr(d, "url", "");
-        p.Rev = Json.GetStr(d, "rev", "");
-        // Skips entries without an id or url, the "brak" placeholder, and ids
-        // or revisions that are not safe as folder names.
-        if (p.Id.Length == 0 || p.Url.Length == 0 || p.Id == "brak" || !SafeName(p.Id) || !SafeName(p.Rev)) continue;
-        p.Name = Json.GetStr(d, "name", p.Id); p.NameEn = Json.GetStr(d, "nameEn", p.Name);
-        p.Attr = Json.GetStr(d, "attr", "");
-        // Clamped to 1..22; a missing value gives 19, and 30 becomes 22.
-        p.MaxNative = Math.Max(1, Math.Min(22, Json.GetInt(d, "maxNative", 19)));
-        p.DimMap = Json.GetBool(d, "dimMap", false);
-        p.Map = Json.GetBool(d, "map", true);
-        list.Add(p);
-      }
-      return list;
-    }
-
-    private static bool SafeName(string s) {
-      foreach (char c in s)
-        if ((c < 'a' || c > 'z') && (c < '0' || c > '9') && c != '-') return false;
-      return true;
-    }
-    private static Provider Find(string id) {
-      foreach (Provider p in _list) if (p.Id == id) return p;
-      return null;
-    }
-
-    // The in-app map asks for the list here; only providers meant for the map
-    // are listed.
-    public static void ServeListAsync(HttpListenerContext ctx) {
-      // The refresh is queued beside the reply, so this request gets the list as it is now, and
-      // any change shows on a later call.
-      ThreadPool.QueueUserWorkItem(delegate { TryRefresh(); });
-      ThreadPool.QueueUserWorkItem(delegate {
-        try {
-          StringBuilder sb = new StringBuilder("{\"providers\":[");
-          bool first = true;
-          foreach (Provider p in _list) {
-            if (!p.Map) continue;
-            if (!first) sb.Append(',');
-            first = false;
-            sb.Append("{\"id\":").Append(JsonWriter.Str(p.Id))
-              .Append(",\"rev\":").Append(JsonWriter.Str(p.Rev))
-              .Append(",\"name\":").Append(JsonWriter.Str(p.Name))
-              .Append(",\"nameEn\":").Append(JsonWriter.Str(p.NameEn))
-              .Append(",\"attr\":").Append(JsonWriter.Str(p.Attr))
-              .Append(",\"maxNative\":").Append(p.MaxNative.ToString(CultureInfo.InvariantCulture))
-              .Append(",\"dimMap\":").Append(p.DimMap?"true":"false")
-              .Append('}');
-          }
-          sb.Append("]}");
-          Send(ctx.Response, 200, "application/json; charset=utf-8",
-              Encoding.UTF8.GetBytes(sb.ToString()), "no-store");
-        } catch { Close(ctx.Response, 500); }
-      });
-    }
-
-    // GET /tiles?p=<id>&z=&x=&y=
-    public static void ServeAsync(HttpListenerContext ctx) {
-      ThreadPool.QueueUserWorkItem(delegate {
-        try { Serve(ctx); } catch { Close(ctx.Response, 500); }
-      });
-    }
-
-    private static void Serve(HttpListenerContext ctx) {
-      HttpListenerResponse res = ctx.Response;
-      Provider p = Find(ctx.Request.QueryString["p"]);
-      int z, x, y;
-      if (p == null || !Int(ctx, "z", out z) || !Int(ctx, "x", out x) ||
-          !Int(ctx, "y", out y) || z < 0 || z > 22 ||
-          x < 0 || y < 0 || x >= (1 << z) || y >= (1 << z)) { Close(res, 404); return; }
-      Counters c = Count(p.Id);
-      Interlocked.Increment(ref c.Requests);
-      byte[] img = Get(p, z, x, y, c);
-      if (img == null) { Close(res, 502); return; }
-      Send(res, 200, Mime(img), img, "private, max-age=86400");
-    }
-
-    private static bool Int(HttpListenerContext ctx, string key, out int v) {
-      return int.TryParse(ctx.Request.QueryString[key],
-          NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
-    }
-
-    private static byte[] Get(Provider p, int z, int x, int y, Counters c) {
-      // With id "osm" and rev "2", tiles go under "osm-2", so each revision has its own folder.
-      string folder = p.Id + "-" + p.Rev;
-      string path = Path.Combine(new[] { Dir, folder, z.ToString(CultureInfo.InvariantCulture),
-        x.ToString(CultureInfo.InvariantCulture), y.ToString(CultureInfo.InvariantCulture) });
-      FileInfo fi = new FileInfo(path);
-      DateTime now = DateTime.UtcNow;
-      if (fi.Exists) {
-        // Touch at most once an hour so recently seen tiles outlive idle ones.
-        if ((now - fi.LastWriteTimeUtc).TotalHours >= 1) {
-          try { File.SetLastWriteTimeUtc(path, now); } catch {}
+        private static string ListFile
+        {
+            get { return Path.Combine(Cfg.CacheDir, "tiles.json"); }
         }
-        try { byte[] b = File.ReadAllBytes(path); Interlocked.Increment(ref c.Hits); return b; }
-        catch { /* raced with a prune */ }
-      }
 
-      string url = p.Url.Replace("{z}", z.ToString(CultureInfo.InvariantCulture))
-        .Replace("{x}", x.ToString(CultureInfo.InvariantCulture))
-        .Replace("{y}", y.ToString(CultureInfo.InvariantCulture));
-      Interlocked.Increment(ref c.Fetches);
-      byte[] data = Download(url);
-      if (data == null) { Interlocked.Increment(ref c.Failed); return null; }
-      AddFolderBytes(folder, data.Length);
-      // A full scan per tile would hammer a large cache folder, so a prune is
-      // queued only once the last scan's size plus what has been written
-      // since passes the cap.
-      long size = Interlocked.Read(ref _size);
-      long wrote = Interlocked.Add(ref _written, data.Length);
-      if (size >= 0 && size + wrote > MaxBytes
-          && Volatile.Read(ref _pruning) == 0)
-        ThreadPool.QueueUserWorkItem(delegate { TryPrune(); });
-      try {
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        // The thread id in the temp name keeps two threads fetching the same tile from writing
-        // into one file.
-        string tmp = path + "." +
-            Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ".tmp";
-        File.WriteAllBytes(tmp, data);
-        // File.Move will not overwrite, so a copy another request finished first is removed before
-        // the move.
-        if (File.Exists(path)) File.Delete(path);
-        File.Move(tmp, path);
-      } catch { /* a second request fetches it again; fine */ }
-      return data;
-    }
+        private static string ListUrl
+        {
+            get { return SiteBase + "/tiles.php"; }
+        }
 
-    // At most six downloads at once.
-    private static byte[] Download(string url) {
-      // The slot is released in finally, even when the request throws.
-      Net.WaitOne();
-      try {
-        Updates.EnableTls12();
-        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
-        req.Timeout = 15000; req.ReadWriteTimeout = 15000;
-        req.UserAgent = UserAgent;
-        using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
-          // Some servers answer with an HTML page and a 200; caching that as a
-          // "tile" would hide a working provider behind errors forever.
-          if (!(resp.ContentType ?? "").StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+        internal static string SiteBase
+        {
+            get
+            {
+                // Falls back to the default site when there is no exe path or no site configured.
+                // The trailing '/' is trimmed so that appended paths do not get a double slash.
+                AppConfig config = Program.ExePath != null ? AppConfig.Load() : null;
+                string site = config != null && !string.IsNullOrEmpty(config.Site) ? config.Site : "https://gallery.example";
+                return site.TrimEnd('/');
+            }
+        }
+
+        /// <summary>
+        /// Milliseconds from Stopwatch, which is monotonic, unlike the wall clock used elsewhere.
+        /// </summary>
+        private static long Clock()
+        {
+            return Stopwatch.GetTimestamp() * 1000L / Stopwatch.Frequency;
+        }
+
+        private static ProxyState State(string id, long now)
+        {
+            ProxyState state;
+            if (!_px.TryGetValue(id, out state))
+            {
+                // A new state starts its probe timer now, so the first probe for a provider comes
+                // ProbeMs after its first request.
+                state = new ProxyState();
+                state.LastProbe = now;
+                _px[id] = state;
+            }
+            return state;
+        }
+
+        public static void Start()
+        {
+            if (_timer != null)
+                return;
+            // Raised to at least 8 so parallel tile requests to one host are not limited to the
+            // framework default of 2.
+            if (ServicePointManager.DefaultConnectionLimit < 8)
+                ServicePointManager.DefaultConnectionLimit = 8;
+            try
+            {
+                // Provider URLs starting with this prefix are fetched through the site's proxy.
+                _proxyPrefix = SiteBase + "/tile/";
+            }
+            catch
+            {
+            }
+            List<Provider> builtIn = null;
+            try
+            {
+                builtIn = Parse(BuiltIn());
+                var byId = new Dictionary<string, Provider>();
+                foreach (Provider p in builtIn)
+                    byId[p.Id] = p;
+                _builtin = byId;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("tiles-default.json: " + ex.Message);
+            }
+            try
+            {
+                if (File.Exists(ListFile))
+                    _list = Parse(File.ReadAllText(ListFile, Encoding.UTF8));
+            }
+            catch
+            {
+            }
+            // The built-in list is used only when no saved list file exists. A saved file that
+            // fails to parse leaves the list empty until a refresh succeeds.
+            if (_list.Count == 0 && !File.Exists(ListFile) && builtIn != null)
+                _list = builtIn;
+            // The first tick runs at once, then every 6 hours.
+            _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.Zero, Every);
+        }
+
+        private static bool IsProxied(string url)
+        {
+            return _proxyPrefix.Length > 0 && url.StartsWith(_proxyPrefix, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// Returns the built-in entry only when the listed provider points at the site proxy, and a
+        /// built-in with the same Id and Rev exists that is not itself proxied. Matching Rev
+        /// matters because both routes write into the same Id-Rev cache folder.
+        /// </summary>
+        private static Provider Direct(Provider p)
+        {
+            if (!IsProxied(p.Url))
+                return null;
+            Provider builtIn;
+            if (!_builtin.TryGetValue(p.Id, out builtIn) || builtIn.Rev != p.Rev || IsProxied(builtIn.Url))
+                return null;
+            return builtIn;
+        }
+
+        /// <summary>
+        /// Proxy is used while the site list refreshed fine or a probe succeeded, and the proxy is
+        /// not Down. Otherwise at most one request per ProbeMs (60 s) goes through the proxy as a
+        /// probe, and the rest go direct.
+        /// </summary>
+        private static Route RouteFor(string id)
+        {
+            lock (_px)
+            {
+                long now = Clock();
+                ProxyState state = State(id, now);
+                if ((_siteOk || state.ProbedUp) && !state.Down)
+                    return Route.Proxy;
+                if (now - state.LastProbe >= ProbeMs)
+                {
+                    state.LastProbe = now;
+                    return Route.Probe;
+                }
+                return Route.Direct;
+            }
+        }
+
+        /// <summary>
+        /// A proxy is marked Down only after at least ProxyFails (3) failures whose span from the
+        /// first failure reaches FailWindowMs. For example, three failures within 2 s do not switch
+        /// it; a third failure 10 s after the first does. A failed probe never adds to Fails; it
+        /// only restarts the 60 s probe wait.
+        /// </summary>
+        private static void ProxyResult(string id, bool ok, bool probe, long started)
+        {
+            lock (_px)
+            {
+                long now = Clock();
+                ProxyState state = State(id, now);
+                if (ok)
+                {
+                    if (state.Down || probe)
+                        Logger.Info("tiles: proxy " + id + " znowu odpowiada");
+                    state.Fails = 0;
+                    state.Down = false;
+                    if (probe)
+                        state.ProbedUp = true;
+                    return;
+                }
+                if (probe)
+                {
+                    state.LastProbe = now;
+                    return;
+                }
+                // Requests run concurrently and can finish out of order. FirstFail keeps the
+                // earliest start time among the failures in the current run.
+                if (state.Fails == 0 || started < state.FirstFail)
+                    state.FirstFail = started;
+                state.Fails++;
+                if (!state.Down && state.Fails >= ProxyFails && now - state.FirstFail >= FailWindowMs)
+                {
+                    state.Down = true;
+                    state.LastProbe = now;
+                    Logger.Info("tiles: proxy " + id + " nie odpowiada od " + ((now - state.FirstFail) / 1000L).ToString(CultureInfo.InvariantCulture) + " s - bezposrednio od dostawcy");
+                }
+            }
+        }
+
+        private static string BuiltIn()
+        {
+            byte[] bytes = Cfg.WebDir != null
+                ? File.ReadAllBytes(Path.Combine(Cfg.WebDir, "vendor", "tiles-default.json"))
+                : WebFiles.Get("vendor/tiles-default.json");
+            if (bytes == null)
+                throw new FileNotFoundException("vendor/tiles-default.json");
+            return Encoding.UTF8.GetString(bytes);
+        }
+
+        private static void Tick()
+        {
+            TryRefresh();
+            TryPrune();
+        }
+
+        private static void TryPrune()
+        {
+            if (Interlocked.CompareExchange(ref _pruning, 1, 0) != 0)
+                return;
+            // Bytes written while this prune runs count toward the next size check, because the
+            // counter is reset before scanning starts.
+            Interlocked.Exchange(ref _written, 0L);
+            try
+            {
+                var folders = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+                Interlocked.Exchange(ref _size, Prune(Dir, MaxBytes, folders));
+                lock (StatLock)
+                    _folders = folders;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("tiles cache: " + ex.Message);
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _pruning, 0);
+            }
+        }
+
+        private static void TryRefresh()
+        {
+            long now = DateTime.UtcNow.Ticks;
+            // Refreshes run at most once a minute and never overlap. ServeListAsync calls this on
+            // every list request, so the throttle keeps those calls cheap.
+            if (now - Interlocked.Read(ref _tried) < TimeSpan.TicksPerMinute)
+                return;
+            if (Interlocked.CompareExchange(ref _refreshing, 1, 0) != 0)
+                return;
+            Interlocked.Exchange(ref _tried, now);
+            bool ok = false;
+            try
+            {
+                Refresh();
+                ok = true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Warn("tiles.php: " + ex.Message);
+            }
+            finally
+            {
+                // A successful refresh drops all proxy states, so every provider starts over. A
+                // failed one clears ProbedUp and restarts the probe timers; with _siteOk false,
+                // proxied providers then go direct until a probe succeeds.
+                lock (_px)
+                {
+                    if (ok)
+                    {
+                        _px.Clear();
+                    }
+                    else
+                    {
+                        long clock = Clock();
+                        foreach (ProxyState state in _px.Values)
+                        {
+                            state.ProbedUp = false;
+                            state.LastProbe = clock;
+                        }
+                    }
+                }
+                _siteOk = ok;
+                Interlocked.Exchange(ref _refreshing, 0);
+            }
+        }
+
+        private static void Refresh()
+        {
+            Updates.EnableTls12();
+            var req = (HttpWebRequest)WebRequest.Create(ListUrl);
+            req.Timeout = ProxyTimeoutMs;
+            req.ReadWriteTimeout = ProxyTimeoutMs;
+            req.UserAgent = UserAgent;
+            req.Accept = "application/json";
+            string json;
+            using (var res = (HttpWebResponse)req.GetResponse())
+            using (var reader = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
+            {
+                json = reader.ReadToEnd();
+            }
+            // Parse throws on a bad response before the saved file is touched. The file is
+            // replaced through a temp copy, so a failed write leaves the old list intact.
+            _list = Parse(json);
+            string tmp = ListFile + ".tmp";
+            File.WriteAllText(tmp, json, new UTF8Encoding(false));
+            if (File.Exists(ListFile))
+                File.Delete(ListFile);
+            File.Move(tmp, ListFile);
+        }
+
+        private static List<Provider> Parse(string json)
+        {
+            Dictionary<string, object> root = Json.ParseObj(json);
+            if (root == null || Json.Get(root, "providers") == null)
+                throw new InvalidDataException("no providers list");
+            var list = new List<Provider>();
+            foreach (Dictionary<string, object> item in Json.GetObjList(root, "providers"))
+            {
+                var p = new Provider();
+                p.Id = Json.GetStr(item, "id", "");
+                p.Url = Json.GetStr(item, "url", "");
+                p.Rev = Json.GetStr(item, "rev", "");
+                // Id and Rev may hold only a-z, 0-9 and '-', so that "Id-Rev" forms a single
+                // folder name under Dir. An empty Rev passes and gives the folder "id-".
+                if (p.Id.Length == 0 || p.Url.Length == 0 || p.Id == "brak" || !SafeName(p.Id) || !SafeName(p.Rev))
+                    continue;
+                p.Name = Json.GetStr(item, "name", p.Id);
+                p.NameEn = Json.GetStr(item, "nameEn", p.Name);
+                p.Attr = Json.GetStr(item, "attr", "");
+                // MaxNative is clamped to 1..22, with 19 when missing.
+                p.MaxNative = Math.Max(1, Math.Min(22, Json.GetInt(item, "maxNative", 19)));
+                p.DimMap = Json.GetBool(item, "dimMap", false);
+                p.Map = Json.GetBool(item, "map", true);
+                list.Add(p);
+            }
+            return list;
+        }
+
+        private static bool SafeName(string s)
+        {
+            foreach (char ch in s)
+            {
+                if ((ch >= 'a' && ch <= 'z') || (ch >= '0' && ch <= '9') || ch == '-')
+                    continue;
+                return false;
+            }
+            return true;
+        }
+
+        private static Provider Find(string id)
+        {
+            foreach (Provider p in _list)
+            {
+                if (p.Id == id)
+                    return p;
+            }
             return null;
-          using (Stream s = resp.GetResponseStream())
-          using (MemoryStream m = new MemoryStream()) {
-            // An empty body counts as a failure, so a zero-byte tile is never cached.
-            s.CopyTo(m); return m.Length > 0 ? m.ToArray() : null;
-          }
         }
-      } catch { return null; }
-      finally { Net.Release(); }
-    }
 
-    /// <summary>
-    /// The leading bytes are the standard PNG, JPEG and RIFF/WEBP signatures. Anything else is sent
-    /// as octet-stream.
-    /// </summary>
-    private static string Mime(byte[] b) {
-      if (b.Length > 3 && b[0] == 0x89 && b[1] == 0x50 && b[2] == 0x4E && b[3] == 0x47) return "image/png";
-      if (b.Length > 2 && b[0] == 0xFF && b[1] == 0xD8) return "image/jpeg";
-      if (b.Length > 11 && b[0] == 0x52 && b[1] == 0x49 && b[2] == 0x46 && b[3] == 0x46 &&
-          b[8] == 0x57 && b[9] == 0x45 && b[10] == 0x42 && b[11] == 0x50) return "image/webp";
-      return "application/octet-stream";
-    }
-
-    private static void Send(HttpListenerResponse res, int code, string type, byte[] data, string cache) {
-      try {
-        res.StatusCode = code; res.ContentType = type;
-        res.Headers["Cache-Control"] = cache;
-        res.ContentLength64 = data.Length;
-        res.OutputStream.Write(data, 0, data.Length);
-        res.Close();
-      } catch { try { res.Abort(); } catch {} }
-    }
-
-    private static void Close(HttpListenerResponse res, int code) {
-      try { res.StatusCode = code; res.Close(); } catch { try { res.Abort(); } catch {} }
-    }
-
-    private static long Prune(string dir, long max) { return Prune(dir, max, null); }
-
-    // Also tidies up: removes stale temp files and empty folders.
-    private static long Prune(string dir, long max,
-        Dictionary<string, long> folders) {
-      if (!Directory.Exists(dir)) return 0;
-      // Temp files written within the last hour may still belong to a download in progress, so
-      // they are left in place.
-      DateTime keepTmp = DateTime.UtcNow.AddHours(-1);
-      var files = new List<FileInfo>();
-      long total = 0;
-      foreach (string f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories)) {
-        FileInfo fi = new FileInfo(f);
-        try {
-          // Temp files are left out of the total and the folder sizes.
-          if (f.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)) {
-            if (fi.LastWriteTimeUtc < keepTmp) fi.Delete();
-            continue;
-          }
-          files.Add(fi); total += fi.Length;
-          AddTo(folders, TopFolder(dir, f), fi.Length);
-        } catch {}
-      }
-      if (total > max) {
-        // Sorted oldest write time first, so untouched tiles are the first to go.
-        files.Sort(delegate(FileInfo a, FileInfo b) { return a.LastWriteTimeUtc.CompareTo(b.LastWriteTimeUtc); });
-        foreach (FileInfo fi in files) {
-          // Trimming stops at 90% of the cap, 4.5 GiB for 5 GiB, so the next few writes do not set
-          // off another prune straight away.
-          if (total <= max * 9 / 10) break;
-          // A file that cannot be deleted stays counted in the total.
-          try { long len = fi.Length; fi.Delete(); total -= len;
-            AddTo(folders, TopFolder(dir, fi.FullName), -len); } catch {}
+        /// <summary>
+        /// Replies at once with the current list, while a throttled refresh runs in the background.
+        /// Providers with Map false are left out.
+        /// </summary>
+        public static void ServeListAsync(HttpListenerContext ctx)
+        {
+            ThreadPool.QueueUserWorkItem(_ => TryRefresh());
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    var sb = new StringBuilder("{\"providers\":[");
+                    bool first = true;
+                    foreach (Provider p in _list)
+                    {
+                        if (!p.Map)
+                            continue;
+                        if (!first)
+                            sb.Append(',');
+                        first = false;
+                        sb.Append("{\"id\":").Append(JsonWriter.Str(p.Id))
+                          .Append(",\"rev\":").Append(JsonWriter.Str(p.Rev))
+                          .Append(",\"name\":").Append(JsonWriter.Str(p.Name))
+                          .Append(",\"nameEn\":").Append(JsonWriter.Str(p.NameEn))
+                          .Append(",\"attr\":").Append(JsonWriter.Str(p.Attr))
+                          .Append(",\"maxNative\":").Append(p.MaxNative.ToString(CultureInfo.InvariantCulture))
+                          .Append(",\"dimMap\":").Append(p.DimMap ? "true" : "false")
+                          .Append('}');
+                    }
+                    sb.Append("]}");
+                    Send(ctx.Response, 200, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(sb.ToString()), "no-store");
+                }
+                catch
+                {
+                    Close(ctx.Response, 500);
+                }
+            });
         }
-      }
-      var dirs = new List<string>(Directory.EnumerateDirectories(dir, "*", SearchOption.AllDirectories));
-      // Longest paths first, so child folders are emptied and removed before their parents are
-      // checked.
-      dirs.Sort(delegate(string a, string b) { return b.Length.CompareTo(a.Length); });
-      foreach (string d in dirs) {
-        try { using (IEnumerator<string> it = Directory.EnumerateFileSystemEntries(d).GetEnumerator())
-          if (!it.MoveNext()) Directory.Delete(d); } catch {}
-      }
-      return total;
-    }
 
-    private static string TopFolder(string dir, string file) {
-      // Returns "" for files sitting directly in dir; AddTo skips that key.
-      string rel = file.Substring(dir.Length).TrimStart('\\', '/');
-      int i = rel.IndexOfAny(new[] { '\\', '/' });
-      return i > 0 ? rel.Substring(0, i) : "";
-    }
-
-    private static void AddTo(Dictionary<string, long> d, string key, long n) {
-      // A null map means the caller does not track folder sizes.
-      if (d == null || key.Length == 0) return;
-      long v; d.TryGetValue(key, out v);
-      d[key] = v + n;
-    }
-
-    // One set of counters per provider id, created on first use.
-    private static Counters Count(string id) {
-      lock (StatLock) {
-        Counters c;
-        if (!_counters.TryGetValue(id, out c)) _counters[id] = c = new Counters();
-        return c;
-      }
-    }
-
-    private static void AddFolderBytes(string folder, long n) {
-      // Before the first scan _folders is null and these bytes are not recorded; the scan counts
-      // them from disk later.
-      lock (StatLock) AddTo(_folders, folder, n);
-    }
-
-    // Rows for the admin page, one per map provider: its cached size and how
-    // it has been used this run, plus one row for everything no current
-    // provider claims. cacheBytes is -1 until the cache folder has been
-    // scanned once.
-    public static List<Stat> Stats(out long cacheBytes, out long maxBytes) {
-      // cacheBytes is summed from the folder map, so between scans it also includes bytes added
-      // since the last scan.
-      maxBytes = MaxBytes;
-      var rows = new List<Stat>();
-      var orphan = new Stat();
-      lock (StatLock) {
-        var folders = _folders != null ? new Dictionary<string, long>(_folders,
-            StringComparer.OrdinalIgnoreCase) : null;
-        // The counter objects are shared, not copied, so their values are read through
-        // Interlocked.
-        var counters = new Dictionary<string, Counters>(_counters);
-        cacheBytes = -1;
-        if (folders != null) { cacheBytes = 0;
-          foreach (long n in folders.Values) cacheBytes += n; }
-        foreach (Provider p in _list) {
-          if (!p.Map) continue;
-          Stat s = new Stat();
-          // The Polish name for a Polish UI, the English one otherwise.
-          s.Name = L.Ui == "pl" ? p.Name : p.NameEn;
-          long n;
-          if (folders != null && folders.TryGetValue(p.Id + "-" + p.Rev, out n)) {
-            s.Bytes = n; folders.Remove(p.Id + "-" + p.Rev);
-          }
-          Counters c;
-          if (counters.TryGetValue(p.Id, out c)) { Fill(s, c); counters.Remove(p.Id); }
-          rows.Add(s);
+        public static void ServeAsync(HttpListenerContext ctx)
+        {
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    Serve(ctx);
+                }
+                catch
+                {
+                    Close(ctx.Response, 500);
+                }
+            });
         }
-        // Folders no provider claims any more (an old revision), and counts
-        // for providers that are gone from the list.
-        if (folders != null) foreach (long n in folders.Values) orphan.Bytes += n;
-        foreach (Counters c in counters.Values) {
-          orphan.Requests += c.Requests; orphan.Hits += c.Hits;
-          orphan.Fetches += c.Fetches; orphan.Failed += c.Failed;
+
+        private static void Serve(HttpListenerContext ctx)
+        {
+            HttpListenerResponse res = ctx.Response;
+            Provider p = Find(ctx.Request.QueryString["p"]);
+            int z, x, y;
+            // z is limited to 0..22 and x, y to 0..2^z-1; 1 << 22 still fits in an int.
+            if (p == null || !Int(ctx, "z", out z) || !Int(ctx, "x", out x) || !Int(ctx, "y", out y)
+                || z < 0 || z > 22 || x < 0 || y < 0 || x >= 1 << z || y >= 1 << z)
+            {
+                Close(res, 404);
+                return;
+            }
+            Counters counters = Count(p.Id);
+            Interlocked.Increment(ref counters.Requests);
+            bool offline;
+            byte[] data = Get(p, z, x, y, counters, out offline);
+            if (data == null && offline)
+            {
+                // A transparent 1x1 PNG with no-store lets the map draw an empty tile offline
+                // without the browser keeping it.
+                Send(res, 200, "image/png", Blank, "no-store");
+                return;
+            }
+            if (data == null)
+            {
+                Close(res, 502);
+                return;
+            }
+            Send(res, 200, Mime(data), data, "private, max-age=86400");
         }
-      }
-      // The leftover row is added only when it has bytes or requests, so it never shows as an
-      // empty line.
-      if (orphan.Bytes > 0 || orphan.Requests > 0) rows.Add(orphan);
-      return rows;
-    }
 
-    /// <summary>
-    /// Keyed by provider id with three values: hits, fetches and failures. Requests are not
-    /// included.
-    /// </summary>
-    internal static Dictionary<string, long[]> CounterSnapshot() {
-      var snap = new Dictionary<string, long[]>();
-      lock (StatLock)
-        foreach (KeyValuePair<string, Counters> kv in _counters)
-          snap[kv.Key] = new[] { Interlocked.Read(ref kv.Value.Hits),
-              Interlocked.Read(ref kv.Value.Fetches),
-              Interlocked.Read(ref kv.Value.Failed) };
-      return snap;
-    }
+        private static byte[] MakeBlank()
+        {
+            using (var bmp = new Bitmap(1, 1, PixelFormat.Format32bppArgb))
+            using (var ms = new MemoryStream())
+            {
+                bmp.SetPixel(0, 0, Color.Transparent);
+                bmp.Save(ms, ImageFormat.Png);
+                return ms.ToArray();
+            }
+        }
 
-    private static void Fill(Stat s, Counters c) {
-      s.Requests = Interlocked.Read(ref c.Requests);
-      s.Hits = Interlocked.Read(ref c.Hits);
-      s.Fetches = Interlocked.Read(ref c.Fetches);
-      s.Failed = Interlocked.Read(ref c.Failed);
+        private static bool Int(HttpListenerContext ctx, string key, out int v)
+        {
+            return int.TryParse(ctx.Request.QueryString[key], NumberStyles.Integer, CultureInfo.InvariantCulture, out v);
+        }
+
+        /// <summary>
+        /// The answer is cached for 5 s. If the COM query fails, network availability is used
+        /// instead. If that also fails, the machine is assumed online, so misses are reported as
+        /// errors rather than as offline.
+        /// </summary>
+        private static bool Online()
+        {
+            long now = Clock();
+            long last = Interlocked.Read(ref _onlineAt);
+            if (last != long.MinValue && now - last < 5000L)
+                return _online;
+            bool online;
+            try
+            {
+                Type type = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
+                object manager = Activator.CreateInstance(type);
+                try
+                {
+                    online = (bool)type.InvokeMember("IsConnectedToInternet", BindingFlags.GetProperty, null, manager, null);
+                }
+                finally
+                {
+                    Marshal.ReleaseComObject(manager);
+                }
+            }
+            catch
+            {
+                try
+                {
+                    online = NetworkInterface.GetIsNetworkAvailable();
+                }
+                catch
+                {
+                    online = true;
+                }
+            }
+            _online = online;
+            Interlocked.Exchange(ref _onlineAt, now);
+            return online;
+        }
+
+        private static byte[] Get(Provider p, int z, int x, int y, Counters c, out bool offline)
+        {
+            offline = false;
+            string folder = p.Id + "-" + p.Rev;
+            string path = Path.Combine(Dir, folder,
+                z.ToString(CultureInfo.InvariantCulture),
+                x.ToString(CultureInfo.InvariantCulture),
+                y.ToString(CultureInfo.InvariantCulture));
+            var info = new FileInfo(path);
+            DateTime now = DateTime.UtcNow;
+            if (info.Exists)
+            {
+                // Pruning deletes by oldest LastWriteTime. Touching on read makes that
+                // least-recently-used order, with one hour of granularity so that not every hit
+                // writes to disk.
+                if ((now - info.LastWriteTimeUtc).TotalHours >= 1)
+                {
+                    try
+                    {
+                        File.SetLastWriteTimeUtc(path, now);
+                    }
+                    catch
+                    {
+                    }
+                }
+                try
+                {
+                    byte[] cached = File.ReadAllBytes(path);
+                    Interlocked.Increment(ref c.Hits);
+                    return cached;
+                }
+                catch
+                {
+                }
+            }
+
+            Provider direct = Direct(p);
+            var tries = new List<Dl>(2);
+            Dl result;
+            if (direct == null)
+            {
+                result = Download(TileUrl(p, z, x, y), DirectTimeoutMs);
+                tries.Add(result);
+            }
+            else
+            {
+                Route route = RouteFor(p.Id);
+                if (route == Route.Direct)
+                {
+                    result = Download(TileUrl(direct, z, x, y), DirectTimeoutMs);
+                    tries.Add(result);
+                }
+                else
+                {
+                    result = ViaProxy(p, direct, z, x, y, route == Route.Probe, tries);
+                }
+            }
+
+            byte[] data = result.Data;
+            if (data == null)
+            {
+                bool noResponse = true;
+                foreach (Dl t in tries)
+                {
+                    if (!t.NoResponse)
+                        noResponse = false;
+                }
+                // A tile is treated as offline only when no attempt got any HTTP response and the
+                // machine also reports no connection. Offline misses are not counted as fetches or
+                // failures, and Serve answers them with a blank tile.
+                offline = noResponse && !Online();
+                if (!offline)
+                {
+                    // Fetches counts every download that was not offline, failed ones included.
+                    Interlocked.Increment(ref c.Fetches);
+                    Interlocked.Increment(ref c.Failed);
+                }
+                return null;
+            }
+
+            Interlocked.Increment(ref c.Fetches);
+            AddFolderBytes(folder, data.Length);
+            // _size stays -1 until the first prune finishes. _written holds the bytes added since
+            // the last prune started. For example, 4.9 GB on disk plus 0.2 GB written exceeds 5 GB
+            // and queues another prune.
+            long size = Interlocked.Read(ref _size);
+            long written = Interlocked.Add(ref _written, data.Length);
+            if (size >= 0 && size + written > MaxBytes && Volatile.Read(ref _pruning) == 0)
+                ThreadPool.QueueUserWorkItem(_ => TryPrune());
+
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                // The thread id in the temp name keeps two concurrent downloads of the same tile
+                // from writing one temp file. Delete before Move is needed because File.Move does
+                // not overwrite here.
+                string tmp = path + "." + Thread.CurrentThread.ManagedThreadId.ToString(CultureInfo.InvariantCulture) + ".tmp";
+                File.WriteAllBytes(tmp, data);
+                if (File.Exists(path))
+                    File.Delete(path);
+                File.Move(tmp, path);
+            }
+            catch
+            {
+            }
+            return data;
+        }
+
+        private static string TileUrl(Provider p, int z, int x, int y)
+        {
+            return p.Url
+                .Replace("{z}", z.ToString(CultureInfo.InvariantCulture))
+                .Replace("{x}", x.ToString(CultureInfo.InvariantCulture))
+                .Replace("{y}", y.ToString(CultureInfo.InvariantCulture));
+        }
+
+        /// <summary>
+        /// Hedged fetch for a provider that has a direct fallback. If the proxy answers within
+        /// HedgeMs (2.5 s), its result is used, and the direct URL is tried only when the proxy
+        /// counts as Down. Otherwise a direct download starts alongside it, and whichever finishes
+        /// first with data wins.
+        /// </summary>
+        private static Dl ViaProxy(Provider p, Provider d, int z, int x, int y, bool probe, List<Dl> tries)
+        {
+            long started = Clock();
+            string proxyUrl = TileUrl(p, z, x, y);
+            string directUrl = TileUrl(d, z, x, y);
+            string id = p.Id;
+            // The proxy task always reports to ProxyResult, even after the direct download has
+            // already won and this method has returned. A slow proxy is therefore still counted
+            // toward marking it down.
+            Task<Dl> viaProxy = Task.Factory.StartNew(() =>
+            {
+                Dl dl = Download(proxyUrl, ProxyTimeoutMs);
+                ProxyResult(id, !dl.Down, probe, started);
+                return dl;
+            }, TaskCreationOptions.LongRunning);
+
+            if (viaProxy.Wait(HedgeMs))
+            {
+                Dl proxied = viaProxy.Result;
+                tries.Add(proxied);
+                // A proxy that answered with a 4xx, a non-image body or an empty body is not Down,
+                // so its null result is returned and the direct URL is not tried.
+                if (!proxied.Down)
+                    return proxied;
+                Dl fallback = Download(directUrl, DirectTimeoutMs);
+                tries.Add(fallback);
+                return fallback;
+            }
+
+            Task<Dl> viaDirect = Task.Factory.StartNew(() => Download(directUrl, DirectTimeoutMs), TaskCreationOptions.LongRunning);
+            int winner = Task.WaitAny(viaProxy, viaDirect);
+            Dl first = (winner == 0 ? viaProxy : viaDirect).Result;
+            tries.Add(first);
+            if (first.Data != null)
+                return first;
+            Dl second = (winner == 0 ? viaDirect : viaProxy).Result;
+            tries.Add(second);
+            // When the direct download won the race with no data and the proxy also has none, the
+            // direct result is returned.
+            if (second.Data == null && winner != 0)
+                return first;
+            return second;
+        }
+
+        private static Dl Download(string url, int timeoutMs)
+        {
+            var dl = new Dl();
+            try
+            {
+                dl.Data = Download(url, timeoutMs, true);
+            }
+            catch (WebException ex)
+            {
+                // Down means no HTTP response at all, or a 5xx. A 4xx shows the server is
+                // reachable.
+                var res = ex.Response as HttpWebResponse;
+                int code = res != null ? (int)res.StatusCode : 0;
+                if (res != null)
+                {
+                    try
+                    {
+                        res.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
+                dl.NoResponse = res == null;
+                dl.Status = ex.Status;
+                dl.Down = code == 0 || code >= 500;
+            }
+            catch
+            {
+                dl.Down = true;
+                dl.NoResponse = true;
+                dl.Status = WebExceptionStatus.UnknownError;
+            }
+            return dl;
+        }
+
+        private static byte[] Download(string url, int timeoutMs, bool raw)
+        {
+            // At most 12 tile downloads run at once, across all providers and routes.
+            Net.WaitOne();
+            try
+            {
+                Updates.EnableTls12();
+                var req = (HttpWebRequest)WebRequest.Create(url);
+                req.Timeout = timeoutMs;
+                req.ReadWriteTimeout = timeoutMs;
+                req.UserAgent = UserAgent;
+                using (var res = (HttpWebResponse)req.GetResponse())
+                {
+                    if (!(res.ContentType ?? "").StartsWith("image/", StringComparison.OrdinalIgnoreCase))
+                        return null;
+                    using (Stream stream = res.GetResponseStream())
+                    using (var ms = new MemoryStream())
+                    {
+                        stream.CopyTo(ms);
+                        return ms.Length > 0 ? ms.ToArray() : null;
+                    }
+                }
+            }
+            finally
+            {
+                Net.Release();
+            }
+        }
+
+        /// <summary>
+        /// Detects the type from the leading signature bytes, because cached files carry no content
+        /// type.
+        /// </summary>
+        private static string Mime(byte[] b)
+        {
+            if (b.Length > 3 && b[0] == 0x89 && b[1] == (byte)'P' && b[2] == (byte)'N' && b[3] == (byte)'G')
+                return "image/png";
+            if (b.Length > 2 && b[0] == 0xFF && b[1] == 0xD8)
+                return "image/jpeg";
+            if (b.Length > 11 && b[0] == (byte)'R' && b[1] == (byte)'I' && b[2] == (byte)'F' && b[3] == (byte)'F'
+                && b[8] == (byte)'W' && b[9] == (byte)'E' && b[10] == (byte)'B' && b[11] == (byte)'P')
+                return "image/webp";
+            return "application/octet-stream";
+        }
+
+        private static void Send(HttpListenerResponse res, int code, string type, byte[] data, string cache)
+        {
+            try
+            {
+                res.StatusCode = code;
+                res.ContentType = type;
+                res.Headers["Cache-Control"] = cache;
+                res.ContentLength64 = data.Length;
+                res.OutputStream.Write(data, 0, data.Length);
+                res.Close();
+            }
+            catch
+            {
+                try
+                {
+                    res.Abort();
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private static void Close(HttpListenerResponse res, int code)
+        {
+            try
+            {
+                res.StatusCode = code;
+                res.Close();
+            }
+            catch
+            {
+                try
+                {
+                    res.Abort();
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private static long Prune(string dir, long max, Dictionary<string, long> folders)
+        {
+            if (!Directory.Exists(dir))
+                return 0L;
+            // Temp files younger than an hour may belong to a write still in progress, so only
+            // older ones are removed.
+            DateTime staleTmp = DateTime.UtcNow.AddHours(-1);
+            var files = new List<FileInfo>();
+            long total = 0L;
+            foreach (string file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
+            {
+                var info = new FileInfo(file);
+                try
+                {
+                    if (file.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
+                    {
+                        if (info.LastWriteTimeUtc < staleTmp)
+                            info.Delete();
+                        continue;
+                    }
+                    files.Add(info);
+                    total += info.Length;
+                    AddTo(folders, TopFolder(dir, file), info.Length);
+                }
+                catch
+                {
+                }
+            }
+
+            if (total > max)
+            {
+                files.Sort((a, b) => a.LastWriteTimeUtc.CompareTo(b.LastWriteTimeUtc));
+                foreach (FileInfo info in files)
+                {
+                    // Once over the cap, the oldest files are deleted until usage drops to 90 %:
+                    // for 5 GiB that is 4,831,838,208 bytes.
+                    if (total <= max * 9L / 10L)
+                        break;
+                    try
+                    {
+                        long length = info.Length;
+                        info.Delete();
+                        total -= length;
+                        AddTo(folders, TopFolder(dir, info.FullName), -length);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+
+            var dirs = new List<string>(Directory.EnumerateDirectories(dir, "*", SearchOption.AllDirectories));
+            // Sorting longest paths first empties child folders before their parents, so nested
+            // empty trees are removed in one pass.
+            dirs.Sort((a, b) => b.Length.CompareTo(a.Length));
+            foreach (string sub in dirs)
+            {
+                try
+                {
+                    using (IEnumerator<string> entries = Directory.EnumerateFileSystemEntries(sub).GetEnumerator())
+                    {
+                        if (!entries.MoveNext())
+                            Directory.Delete(sub);
+                    }
+                }
+                catch
+                {
+                }
+            }
+            return total;
+        }
+
+        /// <summary>
+        /// Returns the first path segment below dir. Files lying directly in dir give "" and are
+        /// left out of per-folder totals.
+        /// </summary>
+        private static string TopFolder(string dir, string file)
+        {
+            string rest = file.Substring(dir.Length).TrimStart('\\', '/');
+            int slash = rest.IndexOfAny(new[] { '\\', '/' });
+            if (slash <= 0)
+                return "";
+            return rest.Substring(0, slash);
+        }
+
+        private static void AddTo(Dictionary<string, long> d, string key, long n)
+        {
+            if (d == null || key.Length == 0)
+                return;
+            long current;
+            d.TryGetValue(key, out current);
+            d[key] = current + n;
+        }
+
+        private static Counters Count(string id)
+        {
+            lock (StatLock)
+            {
+                Counters counters;
+                if (!_counters.TryGetValue(id, out counters))
+                    _counters[id] = counters = new Counters();
+                return counters;
+            }
+        }
+
+        private static void AddFolderBytes(string folder, long n)
+        {
+            lock (StatLock)
+                AddTo(_folders, folder, n);
+        }
+
+        /// <summary>
+        /// cacheBytes is -1 until the first prune pass has built the folder totals. Providers are
+        /// matched to folders by Id-Rev and to counters by Id. Leftover folders (for example older
+        /// revisions) and counters for unlisted Ids are summed into one unnamed row, which is added
+        /// only when it is non-empty.
+        /// </summary>
+        public static List<Stat> Stats(out long cacheBytes, out long maxBytes)
+        {
+            maxBytes = MaxBytes;
+            var list = new List<Stat>();
+            var other = new Stat();
+            lock (StatLock)
+            {
+                Dictionary<string, long> folders = _folders != null
+                    ? new Dictionary<string, long>(_folders, StringComparer.OrdinalIgnoreCase)
+                    : null;
+                var counters = new Dictionary<string, Counters>(_counters);
+                cacheBytes = -1L;
+                if (folders != null)
+                {
+                    cacheBytes = 0L;
+                    foreach (long bytes in folders.Values)
+                        cacheBytes += bytes;
+                }
+                foreach (Provider p in _list)
+                {
+                    if (!p.Map)
+                        continue;
+                    var stat = new Stat();
+                    stat.Name = L.Ui == "pl" ? p.Name : p.NameEn;
+                    string key = p.Id + "-" + p.Rev;
+                    long bytes;
+                    if (folders != null && folders.TryGetValue(key, out bytes))
+                    {
+                        stat.Bytes = bytes;
+                        folders.Remove(key);
+                    }
+                    Counters c;
+                    if (counters.TryGetValue(p.Id, out c))
+                    {
+                        Fill(stat, c);
+                        counters.Remove(p.Id);
+                    }
+                    list.Add(stat);
+                }
+                if (folders != null)
+                {
+                    foreach (long bytes in folders.Values)
+                        other.Bytes += bytes;
+                }
+                foreach (Counters c in counters.Values)
+                {
+                    other.Requests += c.Requests;
+                    other.Hits += c.Hits;
+                    other.Fetches += c.Fetches;
+                    other.Failed += c.Failed;
+                }
+            }
+            if (other.Bytes > 0L || other.Requests > 0L)
+                list.Add(other);
+            return list;
+        }
+
+        /// <summary>
+        /// Each array holds Hits, Fetches and Failed, in that order; Requests are not included.
+        /// </summary>
+        internal static Dictionary<string, long[]> CounterSnapshot()
+        {
+            var snapshot = new Dictionary<string, long[]>();
+            lock (StatLock)
+            {
+                foreach (KeyValuePair<string, Counters> kv in _counters)
+                {
+                    snapshot[kv.Key] = new[]
+                    {
+                        Interlocked.Read(ref kv.Value.Hits),
+                        Interlocked.Read(ref kv.Value.Fetches),
+                        Interlocked.Read(ref kv.Value.Failed)
+                    };
+                }
+            }
+            return snapshot;
+        }
+
+        private static void Fill(Stat s, Counters c)
+        {
+            s.Requests = Interlocked.Read(ref c.Requests);
+            s.Hits = Interlocked.Read(ref c.Hits);
+            s.Fetches = Interlocked.Read(ref c.Fetches);
+            s.Failed = Interlocked.Read(ref c.Failed);
+        }
+
+        private class Provider
+        {
+            public string Id;
+            public string Name;
+            public string NameEn;
+            public string Url;
+            public string Attr;
+            public string Rev;
+            public int MaxNative;
+            public bool DimMap;
+            public bool Map;
+        }
+
+        private class ProxyState
+        {
+            public int Fails;
+            public long FirstFail;
+            public long LastProbe;
+            public bool Down;
+            public bool ProbedUp;
+        }
+
+        private class Dl
+        {
+            public byte[] Data;
+            public bool Down;
+            public bool NoResponse;
+            public WebExceptionStatus Status;
+        }
+
+        private class Counters
+        {
+            public long Requests;
+            public long Hits;
+            public long Fetches;
+            public long Failed;
+        }
+
+        public class Stat
+        {
+            public string Name;
+            public long Bytes;
+            public long Requests;
+            public long Hits;
+            public long Fetches;
+            public long Failed;
+        }
+
+        private enum Route
+        {
+            Proxy,
+            Direct,
+            Probe
+        }
     }
-  }
 }

@@ -11,7 +11,7 @@ namespace TravelGallery
     // Co godzine zapisuje liczniki i wysyla do stats.php zbiorcza statystyke: przyrost licznikow kafli
     // mapy od ostatniej udanej wysylki, uzycie funkcji zgloszone przez strone oraz stan programu
     // (licencja, liczba zdjec, krajow i wyjazdow). Jedynym identyfikatorem jest hash identyfikatora maszyny.
-    public static class UsageStats
+    public static partial class UsageStats
     {
         /// <summary>
         /// The timer fires hourly, but Send may wait for this interval minus 5 minutes, so a
@@ -213,6 +213,7 @@ namespace TravelGallery
         private static void Merge()
         {
             var now = TileProxy.CounterSnapshot();
+            if (Enabled)
             foreach (var kv in now)
             {
                 long[] prev;
@@ -324,6 +325,7 @@ namespace TravelGallery
         // POST do stats.php; przy udanej wysylce zdejmuje z pending dokladnie to, co bylo w payloadzie
         public static void Send(int timeoutMs)
         {
+            if (!Enabled) return;
             // When a send is already running, this call returns at once without sending.
             if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0) return;
             try
@@ -340,7 +342,7 @@ namespace TravelGallery
                     snapUsed = new Dictionary<string, long>(_used);
                 }
                 string id = DeviceId;
-                string ver = "1.0.47" + (Licence.FromSource ? "-src" : "");
+                string ver = AppVersion.Current + (Licence.FromSource ? "-src" : "");
                 // Payload shape:
                 // {"v":4,"app":"windows","id":…,"ver":…,"tiles":{key:[a,b,c]},"s":{…},"f":{…}}.
                 byte[] data = Encoding.UTF8.GetBytes("{\"v\":4,\"app\":\"windows\"" + (id.Length > 0 ? ",\"id\":\"" + id + "\"" : "") + ",\"ver\":\"" + ver + "\",\"tiles\":" + TilesJson(snapTiles) + ",\"s\":" + StateJson() + ",\"f\":" + UsedJson(snapUsed) + "}");

@@ -38,16 +38,17 @@ namespace TravelGallery
         public string Mode = "auto";     // auto | manual | off
         public double Lat = double.NaN, Lon = double.NaN;
         public double Radius = 100;      // metres
+        public bool Merge;
         /// <summary>
         /// The default home, auto mode with a 100 m radius, is not written, so the file carries no
         /// home section until the user changes it.
         /// </summary>
-        public bool IsDefault { get { return Mode == "auto" && Radius == 100; } }
+        public bool IsDefault { get { return Mode == "auto" && Radius == 100 && !Merge; } }
         public HomeSetting Copy()
         {
             // Get and Set hand out copies, so callers can never change the shared instance outside
             // the lock.
-            return new HomeSetting { Mode = Mode, Lat = Lat, Lon = Lon, Radius = Radius };
+            return new HomeSetting { Mode = Mode, Lat = Lat, Lon = Lon, Radius = Radius, Merge = Merge };
         }
     }
 
@@ -177,6 +178,7 @@ namespace TravelGallery
                     nh.Lat = Json.GetNum(home, "lat", double.NaN);
                     nh.Lon = Json.GetNum(home, "lon", double.NaN);
                     nh.Radius = Json.GetNum(home, "radius", 100);
+                    nh.Merge = Json.GetBool(home, "merge", false);
                     // Manual mode without both coordinates cannot work, so it falls back to auto.
                     if (nh.Mode == "manual" && (double.IsNaN(nh.Lat) || double.IsNaN(nh.Lon))) nh.Mode = "auto";
                 }
@@ -238,6 +240,7 @@ namespace TravelGallery
                         // ignore home, so stale values are not kept.
                         if (_home.Mode == "manual") { w.Prop("lat", _home.Lat, 7); w.Prop("lon", _home.Lon, 7); }
                         w.Prop("radius", _home.Radius, 1);
+                        if (_home.Merge) w.Prop("merge", true);
                         w.EndObj();
                     }
                     w.EndObj();
