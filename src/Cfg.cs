@@ -123,7 +123,7 @@ namespace TravelGallery
 			}
 			// GetFullPath resolves ".." segments, so the result can lie outside Root. IsInsideRoot
 			// tells whether it does.
-			string full = Path.Combine(Root, rel.Replace('/', '\\'));
+			string full = Path.Combine(Root, rel.Replace('/', Path.DirectorySeparatorChar));
 			return Path.GetFullPath(full);
 		}
 
@@ -188,7 +188,7 @@ namespace TravelGallery
 			}
 			// ".." is resolved before the comparison, so "Root\..\x" counts as outside.
 			string full = Path.GetFullPath(fullPath);
-			return full.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase) || String.Equals(full, Root, StringComparison.OrdinalIgnoreCase);
+			return full.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || String.Equals(full, Root, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 }

@@ -1192,7 +1192,7 @@ public class MainWindow : Form {
         else if (ph.StartsWith("blad"))
             _tThumbs.Set(L.U("błąd"), Th.Bad, StatusText.Thumbs(), -1, Th.Bad);
         else if (ph.StartsWith("przerwane"))
-            _tThumbs.Set(L.U("didn't complete"), Th.Txt3, StatusText.Thumbs(), -1, Th.Txt3);
+            _tThumbs.Set(L.U("wstrzymane"), Th.Txt3, StatusText.Thumbs(), -1, Th.Txt3);
         else if (ph == "gotowe" || videoPhase)
             _tThumbs.Set(L.U("gotowe"), Th.Ok, StatusText.Thumbs(), 1, Th.Ok);
         else _tThumbs.Set(L.U("czeka"), Th.Txt3, StatusText.Thumbs(), -1, Th.Txt3);
@@ -1210,7 +1210,7 @@ public class MainWindow : Form {
         float vf = vt > 0 ? Frac(vd, vt) : -1;
         if (noFfmpeg) _tVideo.Set(L.U("brak ffmpeg"), Th.Warn, StatusText.Videos(), vf, Th.Txt3);
         else if (videoOff) _tVideo.Set(L.U("wyłączone"), Th.Txt3, StatusText.Videos(), vf, Th.Txt3);
-        else if (videoCancel) _tVideo.Set(L.U("didn't complete"), Th.Txt3, StatusText.Videos(), vf, Th.Txt3);
+        else if (videoCancel) _tVideo.Set(L.U("wstrzymane"), Th.Txt3, StatusText.Videos(), vf, Th.Txt3);
         else if (videoRun) _tVideo.Set(L.U("w toku"), Th.Acc, StatusText.Videos(), vf, Th.Acc);
         else if (vt > 0 && vd >= vt) _tVideo.Set(L.U("gotowe"), Th.Ok, StatusText.Videos(), 1, Th.Ok);
         else _tVideo.Set(L.U("czeka"), Th.Txt3, StatusText.Videos(), vf, Th.Acc);
@@ -1229,7 +1229,7 @@ public class MainWindow : Form {
         else if (gp.Error != null || gp.Phase == "blad")
             _tGeo.Set(L.U("błąd"), Th.Bad, StatusText.Places(), -1, Th.Bad);
         else if (gp.Phase == "przerwane")
-            _tGeo.Set(L.U("didn't complete"), Th.Txt3, StatusText.Places(), -1, Th.Txt3);
+            _tGeo.Set(L.U("wstrzymane"), Th.Txt3, StatusText.Places(), -1, Th.Txt3);
         else _tGeo.Set(L.U("gotowe"), Th.Ok, StatusText.Places(), 1, Th.Ok);
         _tGeo.Button.Glyph = gp.Running ? "pause" : "play";
         _tGeo.Button.Enabled = Geo.Enabled;
@@ -1252,7 +1252,7 @@ public class MainWindow : Form {
         else if (cs == "error")
             _tContent.Set(L.U("błąd"), Th.Bad, csTxt, -1, Th.Bad);
         else if (cs == "paused" || ContentSearch.Pause)
-            _tContent.Set(L.U("didn't complete"), Th.Txt3, csTxt, csF, Th.Txt3);
+            _tContent.Set(L.U("wstrzymane"), Th.Txt3, csTxt, csF, Th.Txt3);
         else
             _tContent.Set(L.U("gotowe"), Th.Ok, csTxt, 1, Th.Ok);
         _tContent.Button.Visible = ContentSearch.Want && ContentSearch.Allowed;

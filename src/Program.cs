@@ -27,8 +27,8 @@ namespace TravelGallery {
       bool noBrowser  = Has(args, "--no-browser");
       bool restart    = Has(args, "--restart");
       int port = 8777;
-      // A bad --port value leaves port as 0 (TryParse resets its out value), not 8777.
-      string ps = Arg(args, "--port"); if (ps != null) int.TryParse(ps, out port);
+      // A bad --port value keeps 8777 (TryParse would reset its out value to 0).
+      string ps = Arg(args, "--port"); if (ps != null && !int.TryParse(ps, out port)) port = 8777;
 
       // jezyk okna z konfiguracji - taki jak ustawila przegladarka; "--lang" wygrywa
       var startCfg = AppConfig.Load();

@@ -107,6 +107,14 @@ namespace TravelGallery
         // większe wymiary zastępują dotychczasowe
         private static void ProbeSize(string path, MediaItem m)
         {
+            // Bez WIC (PresentationCore, np. pod Mono) ProbeWic pada już przy wywołaniu: plik zostaje
+            // w indeksie bez wymiarów.
+            try { ProbeWic(path, m); }
+            catch { }
+        }
+
+        private static void ProbeWic(string path, MediaItem m)
+        {
             try
             {
                 using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 4096, FileOptions.SequentialScan))

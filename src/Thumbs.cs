@@ -245,6 +245,14 @@ namespace TravelGallery
 
         private static byte[] TryWic(byte[] bytes, string path, int size, int orientation, int minSource)
         {
+            // Bez WIC (PresentationCore, np. pod Mono) Wic pada już przy wywołaniu, poza własnym try:
+            // null prowadzi do zapasowego GDI, a klatka z ffmpeg zostaje jak jest.
+            try { return Wic(bytes, path, size, orientation, minSource); }
+            catch { return null; }
+        }
+
+        private static byte[] Wic(byte[] bytes, string path, int size, int orientation, int minSource)
+        {
             Stream s = null;
             try
             {
@@ -361,8 +369,9 @@ namespace TravelGallery
                     // bitmap, which the Bitmap constructor would reject.
                     int w = Math.Max(1, (int)Math.Round(ow * scale));
                     int h = Math.Max(1, (int)Math.Round(oh * scale));
-                    // 24bpp without alpha because JPEG has no transparency channel.
-                    using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb))
+                    // 32bpp: libgdiplus aborts the process on RotateFlip of a 24bpp bitmap drawn
+                    // into; the JPEG encoder drops the alpha channel.
+                    using (Bitmap bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb))
                     {
                         using (Graphics g = Graphics.FromImage(bmp))
                         {

@@ -505,6 +505,8 @@ namespace TravelGallery
             bool online;
             try
             {
+                // COM only on Windows: elsewhere (Mono) activating it aborts the process.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT) throw new PlatformNotSupportedException();
                 Type type = Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"));
                 object manager = Activator.CreateInstance(type);
                 try
