@@ -27,7 +27,7 @@ namespace TravelGallery
         {
             if (Cfg.WebDir != null)
             {
-                string p = Path.Combine(Cfg.WebDir, "vendor\\world.geo.json");
+                string p = Path.Combine(Cfg.WebDir, "vendor", "world.geo.json");
                 return File.Exists(p) ? File.ReadAllText(p, Encoding.UTF8) : null;
             }
             byte[] b = WebFiles.Get("vendor/world.geo.json");

@@ -161,7 +161,7 @@ namespace TravelGallery
                 {
                     // Mirrors the gallery-relative path under TrashDir so restore can put the file
                     // back where it was.
-                    string dest = Path.Combine(Cfg.TrashDir, m.Rel.Replace('/', '\\'));
+                    string dest = Path.Combine(Cfg.TrashDir, m.Rel.Replace('/', Path.DirectorySeparatorChar));
                     try
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(dest));

@@ -22,6 +22,8 @@ namespace TravelGallery.Tests
     public static class Gallery
     {
         public static string Root, Data, Url;
+        /// <summary>Port of a map provider on this computer: the saved tiles list names it before start (TileProxy reads it).</summary>
+        public static int TilePort;
         static readonly object Sync = new object();
 
         public static void Start()
@@ -35,6 +37,11 @@ namespace TravelGallery.Tests
                 Write("2023/Rome/rome1.jpg", Jpeg(640, 480, Color.Red, new DateTime(2023, 5, 10, 12, 0, 0), 41.9, 12.5, 1));
                 Write("2023/Rome/rome2.jpg", Jpeg(480, 640, Color.Blue, new DateTime(2023, 5, 11, 9, 30, 0), 41.89, 12.49, 6));
                 Write("home/plain.png", Png(64, 40, Color.Green));
+                TilePort = FreePort();
+                string cache = Cfg.CacheRootFor(Root);
+                Directory.CreateDirectory(cache);
+                File.WriteAllText(Path.Combine(cache, "tiles.json"), "{\"providers\":[{\"id\":\"local\",\"rev\":\"1\",\"name\":\"Lokalny\",\"url\":\"http://127.0.0.1:"
+                    + TilePort + "/{z}/{x}/{y}.png\"},{\"id\":\"hidden\",\"url\":\"http://127.0.0.1:1/{z}/{x}/{y}.png\",\"map\":false}]}");
                 Url = Boot.Run(Root, Data, null, FreePort(), false, Tools("ffmpeg"), Tools("ffprobe"));
                 WaitScan();
             }
