@@ -6,11 +6,12 @@ const LANG = (new URLSearchParams(location.search).get('lang') || navigator.lang
 const TX = {
   pl: {
     gallery: 'Galeria', map: 'Mapa', trips: 'Podróże', search: 'Szukaj', google: 'Oś czasu Google', folders: 'Foldery',
-    trash: 'Kosz', refused: 'Odrzucone', favOnly: 'tylko ulubione', count: '{0} plików', rescan: 'Skanuj',
+    trash: 'Kosz', refused: 'Odrzucone', favOnly: 'tylko ulubione', count: '{0} {0|plik|pliki|plików}', rescan: 'Skanuj',
     reindex: 'Pełne przeindeksowanie', confirmReindex: 'Przeczytać od nowa wszystkie pliki? To może potrwać.',
     scanning: 'skan: {0} {1}/{2}', premium: 'Funkcja Premium — odblokowuje ją zakup w aplikacji na telefonie.',
-    close: '✕', original: 'Oryginał', del: 'Usuń', confirmDel: 'Przenieść „{0}” do kosza?', fav: 'Ulubione',
-    unfav: 'Usuń z ulubionych', note: 'Notatka', saveNote: 'Zapisz notatkę', saved: 'Zapisano', more: 'Więcej (EXIF)',
+    close: '✕', original: 'Oryginał', del: 'Usuń', confirmDel: 'Przenieść „{0}” do kosza?', select: 'Zaznacz',
+    delSel: 'Usuń zaznaczone ({0})', confirmDelN: 'Przenieść do kosza {0} {0|plik|pliki|plików}?', fav: 'Ulubione',
+    unfav: 'Usuń z ulubionych', note: 'Notatka', saveNote: 'Zapisz notatkę', saved: 'Zapisano', more: 'Więcej',
     fetchCloud: 'Pobierz z chmury i odczytaj', setPos: 'Ustaw pozycję', clearPos: 'Usuń pozycję',
     fromGoogle: 'Pozycja z osi czasu Google', noGoogle: 'Brak punktu osi czasu Google w ciągu godziny od czasu zdjęcia.',
     confirmGoogle: 'Ustawić pozycję {0}, {1} z osi czasu Google ({2} min od czasu zdjęcia)?',
@@ -23,14 +24,14 @@ const TX = {
     english: 'szukano jako: {0}', track: 'trasa Google', home: 'Dom', modeAuto: 'automatycznie', modeManual: 'ręcznie',
     modeOff: 'wyłączony', lat: 'szer.', lon: 'dług.', pickOnMap: 'Wskaż na mapie', radius: 'promień km', merge: 'łącz bliskie',
     save: 'Zapisz', homeAt: 'dom ({0}): {1}, {2} · plików przy domu: {3}', noHome: 'dom nieustalony',
-    tripSum: 'wyjazdów: {0} · krajów: {1}', tripFiles: '{0} dni · {1} plików · {2} z pozycją', upload: 'Dodaj plik .json',
+    tripSum: 'wyjazdów: {0} · krajów: {1}', tripFiles: '{0} {0|dzień|dni|dni} · {1} {1|plik|pliki|plików} · {2} z pozycją', upload: 'Dodaj plik .json',
     showTrack: 'Pokaż trasę na mapie', replace: 'Zastąp', gSum: '{0} punktów, {1} miejsc · {2} – {3}',
     gNone: 'Brak danych osi czasu. Dodaj plik z eksportu Google Takeout (rozpakowany .json).',
     gDir: 'Pliki można też skopiować do: {0}', uploading: 'wysyłanie {0}…', confirmGDel: 'Usunąć {0}? (trafi do kosza)',
     done: 'Gotowe', foldersHelp: 'Miejsce folderu dostają zdjęcia bez własnej pozycji.', root: '(folder główny)',
-    folderFiles: '{0} plików · {1} z pozycją', folderSet: 'Ustaw miejsce', folderClear: 'Usuń miejsce',
+    folderFiles: '{0} {0|plik|pliki|plików} · {1} z pozycją', folderSet: 'Ustaw miejsce', folderClear: 'Usuń miejsce',
     folderName: 'Nazwa miejsca (można zostawić pustą):', emptyTrash: 'Opróżnij kosz',
-    confirmEmpty: 'Usunąć trwale wszystkie pliki z kosza?', emptied: 'usunięto trwale {0} plików ({1})',
+    confirmEmpty: 'Usunąć trwale wszystkie pliki z kosza?', emptied: 'usunięto trwale {0} {0|plik|pliki|plików} ({1})',
     trashSum: 'w koszu: {0}', restore: 'Przywróć', restored: 'Przywrócono', inWindows: 'w Koszu Windows',
     refSum: 'od {0}: odrzucono {1}, dziś {2}, w tygodniu {3}, adresów {4}', clear: 'Wyczyść', none: 'pusto',
     src_exif: 'EXIF', src_nazwa: 'z nazwy pliku', src_folder: 'z nazwy folderu', src_rok: 'tylko rok', src_plik: 'data pliku',
@@ -38,11 +39,12 @@ const TX = {
   },
   en: {
     gallery: 'Gallery', map: 'Map', trips: 'Trips', search: 'Search', google: 'Google Timeline', folders: 'Folders',
-    trash: 'Trash', refused: 'Refused', favOnly: 'favourites only', count: '{0} files', rescan: 'Rescan',
+    trash: 'Trash', refused: 'Refused', favOnly: 'favourites only', count: '{0} {0|file|files|files}', rescan: 'Rescan',
     reindex: 'Full re-index', confirmReindex: 'Read all files again? This may take a while.',
     scanning: 'scan: {0} {1}/{2}', premium: 'Premium feature — unlocked by a purchase in the phone app.',
-    close: '✕', original: 'Original', del: 'Delete', confirmDel: 'Move “{0}” to the trash?', fav: 'Favourite',
-    unfav: 'Remove from favourites', note: 'Note', saveNote: 'Save note', saved: 'Saved', more: 'More (EXIF)',
+    close: '✕', original: 'Original', del: 'Delete', confirmDel: 'Move “{0}” to the trash?', select: 'Select',
+    delSel: 'Delete selected ({0})', confirmDelN: 'Move {0} {0|file|files|files} to the trash?', fav: 'Favourite',
+    unfav: 'Remove from favourites', note: 'Note', saveNote: 'Save note', saved: 'Saved', more: 'More',
     fetchCloud: 'Download from the cloud and read', setPos: 'Set position', clearPos: 'Clear position',
     fromGoogle: 'Position from Google Timeline', noGoogle: 'No Google Timeline point within an hour of the photo time.',
     confirmGoogle: 'Set position {0}, {1} from Google Timeline ({2} min from the photo time)?',
@@ -55,14 +57,14 @@ const TX = {
     english: 'searched as: {0}', track: 'Google track', home: 'Home', modeAuto: 'automatic', modeManual: 'manual',
     modeOff: 'off', lat: 'lat', lon: 'lon', pickOnMap: 'Pick on map', radius: 'radius km', merge: 'merge close trips',
     save: 'Save', homeAt: 'home ({0}): {1}, {2} · files near home: {3}', noHome: 'home not known',
-    tripSum: 'trips: {0} · countries: {1}', tripFiles: '{0} days · {1} files · {2} with position', upload: 'Add a .json file',
+    tripSum: 'trips: {0} · countries: {1}', tripFiles: '{0} {0|day|days|days} · {1} {1|file|files|files} · {2} with position', upload: 'Add a .json file',
     showTrack: 'Show the track on the map', replace: 'Replace', gSum: '{0} points, {1} places · {2} – {3}',
     gNone: 'No timeline data. Add a file from a Google Takeout export (unzipped .json).',
     gDir: 'Files can also be copied to: {0}', uploading: 'uploading {0}…', confirmGDel: 'Delete {0}? (it goes to the trash)',
     done: 'Done', foldersHelp: 'Photos without a position of their own get the place of their folder.', root: '(top folder)',
-    folderFiles: '{0} files · {1} with position', folderSet: 'Set place', folderClear: 'Clear place',
+    folderFiles: '{0} {0|file|files|files} · {1} with position', folderSet: 'Set place', folderClear: 'Clear place',
     folderName: 'Name of the place (may stay empty):', emptyTrash: 'Empty trash',
-    confirmEmpty: 'Delete all files in the trash for good?', emptied: '{0} files deleted for good ({1})',
+    confirmEmpty: 'Delete all files in the trash for good?', emptied: '{0} {0|file|files|files} deleted for good ({1})',
     trashSum: 'in the trash: {0}', restore: 'Restore', restored: 'Restored', inWindows: 'in the Windows Recycle Bin',
     refSum: 'since {0}: {1} refused, today {2}, this week {3}, addresses {4}', clear: 'Clear', none: 'empty',
     src_exif: 'EXIF', src_nazwa: 'from the file name', src_folder: 'from the folder name', src_rok: 'year only',
@@ -74,9 +76,14 @@ const TX = {
 const $ = s => document.querySelector(s);
 const enc = encodeURIComponent;
 
+// {0} is the argument, {0|one|few|many} the word form for that number (Polish rules; English gives few = many)
 function t(k, ...a) {
   const s = TX[LANG][k] ?? TX.en[k] ?? k;
-  return s.replace(/\{(\d)\}/g, (_, i) => a[i]);
+  return s.replace(/\{(\d)(?:\|([^}]*))?\}/g, (_, i, f) => {
+    if (!f) return a[i];
+    const n = Math.abs(a[i]), w = f.split('|');
+    return n === 1 ? w[0] : n % 10 >= 2 && n % 10 <= 4 && (n % 100 < 12 || n % 100 > 14) ? w[1] : w[2];
+  });
 }
 
 function h(tag, props, ...kids) {
@@ -232,7 +239,7 @@ function renderGallery() {
 }
 
 function cell(m) {
-  return h('div', { className: 'cell' + (m.fav ? ' fav' : ''), tabIndex: 0, dataset: { id: m.id } },
+  return h('div', { className: 'cell' + (m.fav ? ' fav' : '') + (SEL.has(m.id) ? ' sel' : ''), tabIndex: 0, dataset: { id: m.id } },
     h('img', { loading: 'lazy', src: '/api/thumb?id=' + m.id + '&s=200', alt: '' }),
     m.k === 'v' ? h('span', { className: 'dur' }, '▶ ' + fmtDur(m.dur)) : null);
 }
@@ -259,8 +266,29 @@ function grid(el, list) {
 function gridClick(e) {
   const c = e.target.closest('.cell');
   if (!c) return;
+  if (S.sel && this.id === 'grid') {
+    if (!SEL.delete(c.dataset.id)) SEL.add(c.dataset.id);
+    c.classList.toggle('sel', SEL.has(c.dataset.id));
+    selBar();
+    return;
+  }
   const ids = this._list.filter(m => !m._gone).map(m => m.id);
   openViewer(ids, Math.max(0, ids.indexOf(c.dataset.id)));
+}
+
+// selection mode: a click marks a thumbnail instead of opening it; the marked files are deleted together
+const SEL = new Set();
+function selMode(on) {
+  S.sel = on;
+  SEL.clear();
+  for (const c of document.querySelectorAll('.cell.sel')) c.classList.remove('sel');
+  $('#selBtn').classList.toggle('on', on);
+  selBar();
+}
+function selBar() {
+  $('#selDel').hidden = !S.sel;
+  $('#selDel').disabled = !SEL.size;
+  $('#selDel').textContent = t('delSel', SEL.size);
 }
 
 async function scan(full) {
@@ -395,24 +423,34 @@ async function saveNote() {
   } catch (e) { fail(e); }
 }
 
+// moves the files to the trash after asking; they leave the page's lists. True when some were deleted.
+async function del(ids, question) {
+  if (!confirm(question)) return false;
+  let r;
+  try { r = await api('/api/delete', { ids }); } catch (e) { fail(e); return false; }
+  const bad = new Set((r.errors || []).map(x => x.id));
+  if (bad.size) toast(r.errors.map(x => x.error).join(' · '), true);
+  if (!r.deleted) return false;
+  use('delete');
+  for (const id of ids) {
+    const m = S.byId[id];
+    if (!m || bad.has(id)) continue;
+    m._gone = true;
+    delete S.byId[id];
+    for (const c of document.querySelectorAll('.cell[data-id="' + id + '"]')) c.remove();
+  }
+  S.items = S.items.filter(m => !m._gone);
+  S.geo = S.geo.filter(m => !m._gone);
+  $('#count').textContent = t('count', galleryList().length);
+  return true;
+}
+
 async function deleteItem() {
   const m = cur();
-  if (!confirm(t('confirmDel', fileName(m)))) return;
-  try {
-    const r = await api('/api/delete', { ids: [m.id] });
-    if (r.errors && r.errors.length) toast(r.errors[0].error, true);
-    if (!r.deleted) return;
-    use('delete');
-    m._gone = true;
-    S.items = S.items.filter(x => x !== m);
-    S.geo = S.geo.filter(x => x !== m);
-    delete S.byId[m.id];
-    for (const c of document.querySelectorAll('.cell[data-id="' + m.id + '"]')) c.remove();
-    $('#count').textContent = t('count', galleryList().length);
-    V.ids.splice(V.i, 1);
-    if (V.i >= V.ids.length) V.i--;
-    if (V.ids.length) showItem(); else closeViewer();
-  } catch (e) { fail(e); }
+  if (!await del([m.id], t('confirmDel', fileName(m))) || !m._gone) return;
+  V.ids.splice(V.i, 1);
+  if (V.i >= V.ids.length) V.i--;
+  if (V.ids.length) showItem(); else closeViewer();
 }
 
 async function setLocation(body) {
@@ -899,6 +937,8 @@ function bind() {
   $('#favOnly').onchange = e => { S.favOnly = e.target.checked; renderGallery(); };
   $('#subsetX').onclick = () => { S.subset = null; renderGallery(); };
   $('#rescan').onclick = () => scan(false);
+  $('#selBtn').onclick = () => selMode(!S.sel);
+  $('#selDel').onclick = async () => { if (await del([...SEL], t('confirmDelN', SEL.size))) selMode(false); };
   $('#reindex').onclick = () => scan(true);
   $('#grid').addEventListener('click', gridClick);
   $('#sgrid').addEventListener('click', gridClick);
