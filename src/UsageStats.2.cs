@@ -12,7 +12,7 @@ namespace TravelGallery
                 Enabled = on;
                 // Turning off drops everything not yet sent; Merge runs first so the counter
                 // baseline is current and later deltas start from now.
-                if (!on) { _pending.Clear(); _dirty = true; }
+                if (!on) { _pending.Clear(); _used.Clear(); _dirty = true; }
             }
             Save();
             Server.SaveSettings();

@@ -42,6 +42,12 @@ namespace TravelGallery.Tests
                 Directory.CreateDirectory(cache);
                 File.WriteAllText(Path.Combine(cache, "tiles.json"), "{\"providers\":[{\"id\":\"local\",\"rev\":\"1\",\"name\":\"Lokalny\",\"url\":\"http://127.0.0.1:"
                     + TilePort + "/{z}/{x}/{y}.png\"},{\"id\":\"hidden\",\"url\":\"http://127.0.0.1:1/{z}/{x}/{y}.png\",\"map\":false}]}");
+                // the site (a closed port) and place names (off) stay on this computer
+                Program.ExePath = Path.Combine(dir, "TravelGallery.exe");
+                File.WriteAllText(Path.Combine(dir, "gallery.json"), new JsonWriter().Obj().Prop("library", Root).Prop("data", Data)
+                    .Prop("site", "http://127.0.0.1:" + FreePort()).EndObj().ToString());
+                Directory.CreateDirectory(Path.Combine(Data, "data"));
+                File.WriteAllText(Path.Combine(Data, "data", "settings.json"), "{\"geo\":false}");
                 Url = Boot.Run(Root, Data, null, FreePort(), false, Tools("ffmpeg"), Tools("ffprobe"));
                 WaitScan();
             }
