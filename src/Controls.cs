@@ -247,6 +247,7 @@ namespace TravelGallery
             DoubleBuffered = true; ResizeRedraw = true;
             BackColor = Th.Bg3; Dock = DockStyle.Fill; AutoSize = true;
             Status = Th.Lbl("", Th.Txt2, Th.Small);
+            Status.AutoSize = false;    // rozmiar z StatusSize (Mono nie zawija etykiety do MaximumSize)
             Controls.Add(Status);
             if (hasButton) { Button = new GlyphButton(); Controls.Add(Button); }
         }
@@ -266,20 +267,31 @@ namespace TravelGallery
             if (Status.Text != detail)
             {
                 Status.Text = detail;
+                Status.Size = StatusSize();
                 if (Parent != null && GetPreferredSize(Size.Empty).Height != Height) Parent.PerformLayout();
             }
         }
 
         public override Size GetPreferredSize(Size proposedSize)
         {
-            Size s = Status.PreferredSize;
+            Size s = StatusSize();
             return new Size(Th.S(64) + s.Width, Math.Max(StatusY + s.Height, Th.S(44)) + Th.S(10));
+        }
+
+        // tekst zawiniety do szerokosci MaximumSize (bez niej jedna linia)
+        Size StatusSize()
+        {
+            int w = Status.MaximumSize.Width;
+            if (w <= 0) return Status.PreferredSize;
+            Size s = TextRenderer.MeasureText(Status.Text, Status.Font, new Size(w, int.MaxValue), TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
+            return new Size(w, s.Height);
         }
 
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
             Status.Location = new Point(Th.S(12), StatusY);
+            Status.Size = StatusSize();
             if (Button != null) Button.Location = new Point(Width - Th.S(12) - Button.Width, (Height - Button.Height) / 2);
         }
 

@@ -255,7 +255,7 @@ public class MainWindow : Form {
             delegate { Explore(Cfg.IndexDir); });
         Item(mFolders, L.U("Plik logu"), L.U("Zaznacza plik logu w Eksploratorze — przydatny przy zgłaszaniu błędu."),
             delegate { if (Logger.FilePath != null)
-                Process.Start("explorer.exe", "/select,\"" + Logger.FilePath + "\""); });
+                try { Process.Start("explorer.exe", "/select,\"" + Logger.FilePath + "\""); } catch { } });
 
         var mMore = DropMenu();
         Item(mMore, L.U("Zmień foldery…"), L.U("Wskazuje inny folder ze zdjęciami albo inne miejsce na dane galerii."),
@@ -846,7 +846,7 @@ public class MainWindow : Form {
         foreach (var l in new[] { _lLibFacts, _lRoot, _lIdx })
             l.MaximumSize = new Size(lw, 0);
         int half = Math.Max(Th.S(140), (lw - Th.S(10)) / 2 - Th.S(64));
-        foreach (var t in new[] { _tScan, _tThumbs, _tVideo, _tGeo })
+        foreach (var t in new[] { _tScan, _tThumbs, _tVideo, _tGeo, _tContent })
             t.Status.MaximumSize = new Size(half, 0);
         int nw = left - Th.S(30);
         _lNetWarn.MaximumSize = new Size(nw, 0);

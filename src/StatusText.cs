@@ -56,7 +56,7 @@ public static class StatusText {
         var a = new List<string>();
         a.Add(L.FU("nazwanych obszarów {0}", N(Geo.Count)));
         if (!Geo.Enabled) a.Add(L.U("zapytania wyłączone"));
-        if (gp.Error != null) a.Add(L.FU("BŁĄD: {0}", gp.Error));
+        if (gp.Error != null) a.Add(L.FU("BŁĄD: {0}", L.U(gp.Error)));
         if (gp.Failures > 0) a.Add(L.FU("nieudanych {0}", N(gp.Failures)));
         return Join(a);
     }
