@@ -92,25 +92,51 @@ namespace TravelGallery.Tests
         /// <summary>An HTTP call to the running server; status and body.</summary>
         public static int Call(string method, string path, string body, out string text)
         {
-            var req = (HttpWebRequest)WebRequest.Create(Url.TrimEnd('/') + path);
+            byte[] data; WebHeaderCollection h;
+            int code = Http(method, Url.TrimEnd('/') + path, body == null ? null : Encoding.UTF8.GetBytes(body), null, out data, out h);
+            text = Encoding.UTF8.GetString(data);
+            return code;
+        }
+
+        /// <summary>A call to this computer: status, body as sent (no decompression), headers.</summary>
+        public static int Http(string method, string url, byte[] body, string ifNoneMatch, out byte[] data, out WebHeaderCollection headers)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method;
             req.Timeout = 30000;
+            req.AutomaticDecompression = DecompressionMethods.None;
+            if (ifNoneMatch != null) req.Headers["If-None-Match"] = ifNoneMatch;
             if (body != null)
             {
-                byte[] b = Encoding.UTF8.GetBytes(body);
                 req.ContentType = "application/json";
-                req.ContentLength = b.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+                req.ContentLength = body.Length;
+                using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
             }
             HttpWebResponse res;
             try { res = (HttpWebResponse)req.GetResponse(); }
             catch (WebException ex) when (ex.Response != null) { res = (HttpWebResponse)ex.Response; }
             using (res)
-            using (var r = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
+            using (var ms = new MemoryStream())
             {
-                text = r.ReadToEnd();
+                res.GetResponseStream().CopyTo(ms);
+                data = ms.ToArray();
+                headers = res.Headers;
                 return (int)res.StatusCode;
             }
+        }
+
+        /// <summary>The answer of a test's own listener.</summary>
+        public static void Reply(HttpListenerContext c, int code, string type, byte[] data)
+        {
+            try
+            {
+                c.Response.StatusCode = code;
+                c.Response.ContentType = type;
+                c.Response.ContentLength64 = data.Length;
+                c.Response.OutputStream.Write(data, 0, data.Length);
+                c.Response.Close();
+            }
+            catch { }
         }
 
         /// <summary>A PNG of noise in the colour (a plain one would be under the scanner's 1 KB floor).</summary>

@@ -195,7 +195,7 @@ namespace TravelGallery.Tests
                 string text;
                 Assert.Equal(200, Upload(g, "name=t4prem-track.json", Records, out text));
                 byte[] body; WebHeaderCollection h;
-                Assert.Equal(200, Http("GET", g.Url + "google", null, null, out body, out h));
+                Assert.Equal(200, Gallery.Http("GET", g.Url + "google", null, null, out body, out h));
                 Assert.Equal("gzip", h["Content-Encoding"]);
                 string etag = h["ETag"];
                 Assert.StartsWith("\"g", etag);
@@ -204,10 +204,10 @@ namespace TravelGallery.Tests
                 using (var z = new StreamReader(new GZipStream(new MemoryStream(body), CompressionMode.Decompress), Encoding.UTF8)) json = z.ReadToEnd();
                 Dictionary<string, object> meta = Json.GetObj(Json.ParseObj(json), "meta");
                 Assert.Equal(GoogleTimeline.Points, Json.GetInt(meta, "points", -1));
-                Assert.Equal(304, Http("GET", g.Url + "google", null, etag, out body, out h));
+                Assert.Equal(304, Gallery.Http("GET", g.Url + "google", null, etag, out body, out h));
                 Assert.Equal(etag, h["ETag"]);
                 Assert.Empty(body);
-                Assert.Equal(200, Http("GET", g.Url + "google", null, "\"inny\"", out body, out h));
+                Assert.Equal(200, Gallery.Http("GET", g.Url + "google", null, "\"inny\"", out body, out h));
             }
         }
 
@@ -258,7 +258,7 @@ namespace TravelGallery.Tests
             using (var site = new Local(Gallery.TilePort, c =>
             {
                 bool tile = c.Request.Url.AbsolutePath == "/3/4/2.png";          // any other tile: a page, not an image
-                Reply(c, 200, tile ? "image/png" : "text/html", tile ? png : Encoding.UTF8.GetBytes("<html></html>"));
+                Gallery.Reply(c, 200, tile ? "image/png" : "text/html", tile ? png : Encoding.UTF8.GetBytes("<html></html>"));
             }))
             {
                 string text;
@@ -272,16 +272,16 @@ namespace TravelGallery.Tests
                 byte[] body; WebHeaderCollection h;
                 for (int i = 0; i < 2; i++)
                 {
-                    Assert.Equal(200, Http("GET", tile + "local&z=3&x=4&y=2", null, null, out body, out h));
+                    Assert.Equal(200, Gallery.Http("GET", tile + "local&z=3&x=4&y=2", null, null, out body, out h));
                     Assert.Equal("image/png", h["Content-Type"]);
                     Assert.Equal(png, body);
                 }
                 Assert.Equal(1, site.Hits);                                 // the second came from the cache
                 Assert.True(File.Exists(Path.Combine(Cfg.CacheDir, "tiles", "local-1", "3", "4", "2")));
 
-                Assert.Equal(404, Http("GET", tile + "nope&z=3&x=4&y=2", null, null, out body, out h));
-                Assert.Equal(404, Http("GET", tile + "local&z=3&x=8&y=2", null, null, out body, out h));
-                Assert.Equal(502, Http("GET", tile + "local&z=3&x=5&y=2", null, null, out body, out h));
+                Assert.Equal(404, Gallery.Http("GET", tile + "nope&z=3&x=4&y=2", null, null, out body, out h));
+                Assert.Equal(404, Gallery.Http("GET", tile + "local&z=3&x=8&y=2", null, null, out body, out h));
+                Assert.Equal(502, Gallery.Http("GET", tile + "local&z=3&x=5&y=2", null, null, out body, out h));
                 Assert.False(File.Exists(Path.Combine(Cfg.CacheDir, "tiles", "local-1", "3", "5", "2")));   // a page is no tile
             }
         }
@@ -336,13 +336,13 @@ namespace TravelGallery.Tests
             int code = 200; string text;
             try { text = GoogleTimeline.Upload(c.Request); }
             catch (InvalidOperationException e) { code = 400; text = e.Message; }
-            Reply(c, code, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text));
+            Gallery.Reply(c, code, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text));
         }
 
         static int Upload(Local g, string query, string body, out string text)
         {
             byte[] data; WebHeaderCollection h;
-            int code = Http("POST", g.Url + "upload?" + query, Encoding.UTF8.GetBytes(body), null, out data, out h);
+            int code = Gallery.Http("POST", g.Url + "upload?" + query, Encoding.UTF8.GetBytes(body), null, out data, out h);
             text = Encoding.UTF8.GetString(data);
             return code;
         }
@@ -368,41 +368,6 @@ namespace TravelGallery.Tests
             foreach (TrashEntry e in Trash.Log())
                 if (e.Id == GoogleTimeline.TrashId && e.Rel.EndsWith("/google/" + name, StringComparison.Ordinal)) return e;
             return null;
-        }
-
-        static void Reply(HttpListenerContext c, int code, string type, byte[] data)
-        {
-            c.Response.StatusCode = code;
-            c.Response.ContentType = type;
-            c.Response.ContentLength64 = data.Length;
-            c.Response.OutputStream.Write(data, 0, data.Length);
-            c.Response.Close();
-        }
-
-        /// <summary>A call to this computer: status, body as sent (no decompression), headers.</summary>
-        static int Http(string method, string url, byte[] body, string ifNoneMatch, out byte[] data, out WebHeaderCollection headers)
-        {
-            var req = (HttpWebRequest)WebRequest.Create(url);
-            req.Method = method;
-            req.Timeout = 30000;
-            req.AutomaticDecompression = DecompressionMethods.None;
-            if (ifNoneMatch != null) req.Headers["If-None-Match"] = ifNoneMatch;
-            if (body != null)
-            {
-                req.ContentLength = body.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
-            }
-            HttpWebResponse res;
-            try { res = (HttpWebResponse)req.GetResponse(); }
-            catch (WebException ex) when (ex.Response != null) { res = (HttpWebResponse)ex.Response; }
-            using (res)
-            using (var ms = new MemoryStream())
-            {
-                res.GetResponseStream().CopyTo(ms);
-                data = ms.ToArray();
-                headers = res.Headers;
-                return (int)res.StatusCode;
-            }
         }
 
         /// <summary>A listener of the test's own on 127.0.0.1; Hits counts the requests it got.</summary>

@@ -98,25 +98,12 @@ namespace TravelGallery.Tests
             string path = c.Request.Url.AbsolutePath, body;
             using (var r = new StreamReader(c.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
             lock (Got) Got.Add(c.Request.HttpMethod + " " + path + (body.Length > 0 ? " " + body : ""));
-            if (path == "/tiles.php") Reply(c, 200, "application/json", Encoding.UTF8.GetBytes(Providers(Url + "/tile/t5site")));
-            else if (path == "/download.php") Reply(c, 200, "application/json", Encoding.UTF8.GetBytes("{\"version\":\"" + Version + "\"}"));
-            else if (path == "/stats.php") Reply(c, 200, "application/json", Encoding.UTF8.GetBytes("{\"ok\":true}"));
-            else if (path.StartsWith("/tile/")) Reply(c, ProxyCode, ProxyType, ProxyType == "image/png" ? ProxyPng : Encoding.UTF8.GetBytes("<html>busy</html>"));
-            else if (path.StartsWith("/direct/")) Reply(c, 200, "image/png", DirectPng);
-            else Reply(c, 404, "text/plain", new byte[0]);
-        }
-
-        static void Reply(HttpListenerContext c, int code, string type, byte[] data)
-        {
-            try
-            {
-                c.Response.StatusCode = code;
-                c.Response.ContentType = type;
-                c.Response.ContentLength64 = data.Length;
-                c.Response.OutputStream.Write(data, 0, data.Length);
-                c.Response.Close();
-            }
-            catch { }
+            if (path == "/tiles.php") Gallery.Reply(c, 200, "application/json", Encoding.UTF8.GetBytes(Providers(Url + "/tile/t5site")));
+            else if (path == "/download.php") Gallery.Reply(c, 200, "application/json", Encoding.UTF8.GetBytes("{\"version\":\"" + Version + "\"}"));
+            else if (path == "/stats.php") Gallery.Reply(c, 200, "application/json", Encoding.UTF8.GetBytes("{\"ok\":true}"));
+            else if (path.StartsWith("/tile/")) Gallery.Reply(c, ProxyCode, ProxyType, ProxyType == "image/png" ? ProxyPng : Encoding.UTF8.GetBytes("<html>busy</html>"));
+            else if (path.StartsWith("/direct/")) Gallery.Reply(c, 200, "image/png", DirectPng);
+            else Gallery.Reply(c, 404, "text/plain", new byte[0]);
         }
 
         public int Count(string request) { lock (Got) return Got.Count(g => g == request); }
@@ -303,17 +290,8 @@ namespace TravelGallery.Tests
 
         static int Tile(int z, int x, int y, out byte[] body)
         {
-            var req = (HttpWebRequest)WebRequest.Create(Gallery.Url.TrimEnd('/') + "/api/tile?p=t5site&z=" + z + "&x=" + x + "&y=" + y);
-            HttpWebResponse res;
-            try { res = (HttpWebResponse)req.GetResponse(); }
-            catch (WebException ex) when (ex.Response != null) { res = (HttpWebResponse)ex.Response; }
-            using (res)
-            using (var ms = new MemoryStream())
-            {
-                res.GetResponseStream().CopyTo(ms);
-                body = ms.ToArray();
-                return (int)res.StatusCode;
-            }
+            WebHeaderCollection h;
+            return Gallery.Http("GET", Gallery.Url.TrimEnd('/') + "/api/tile?p=t5site&z=" + z + "&x=" + x + "&y=" + y, null, null, out body, out h);
         }
     }
 }
