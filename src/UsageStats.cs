@@ -213,23 +213,23 @@ namespace TravelGallery
         private static void Merge()
         {
             var now = TileProxy.CounterSnapshot();
-            if (Enabled)
-            foreach (var kv in now)
-            {
-                long[] prev;
-                // A key not seen before is diffed against zeros.
-                if (!_counted.TryGetValue(kv.Key, out prev)) prev = new long[3];
-                if (kv.Value[0] != prev[0] || kv.Value[1] != prev[1])
+            if (Enabled)   // wylaczone: tylko nowa baza, nic nie trafia do wysylki
+                foreach (var kv in now)
                 {
-                    long[] p;
-                    if (!_pending.TryGetValue(kv.Key, out p)) _pending[kv.Key] = p = new long[3];
-                    for (int i = 0; i < 3; i++) p[i] += kv.Value[i] - prev[i];
-                    // Example: prev {10,5,3}, now {14,6,4} adds {4,1,1} to pending and 4+1-1 = 4
-                    // to the tiles used.
-                    if (_tilesUsed >= 0) _tilesUsed += (kv.Value[0] - prev[0]) + (kv.Value[1] - prev[1]) - (kv.Value[2] - prev[2]);
-                    _dirty = true;
+                    long[] prev;
+                    // A key not seen before is diffed against zeros.
+                    if (!_counted.TryGetValue(kv.Key, out prev)) prev = new long[3];
+                    if (kv.Value[0] != prev[0] || kv.Value[1] != prev[1])
+                    {
+                        long[] p;
+                        if (!_pending.TryGetValue(kv.Key, out p)) _pending[kv.Key] = p = new long[3];
+                        for (int i = 0; i < 3; i++) p[i] += kv.Value[i] - prev[i];
+                        // Example: prev {10,5,3}, now {14,6,4} adds {4,1,1} to pending and 4+1-1 = 4
+                        // to the tiles used.
+                        if (_tilesUsed >= 0) _tilesUsed += (kv.Value[0] - prev[0]) + (kv.Value[1] - prev[1]) - (kv.Value[2] - prev[2]);
+                        _dirty = true;
+                    }
                 }
-            }
             // Every call must hold Lock. The new snapshot becomes the baseline for the next diff.
             _counted = now;
         }
