@@ -30,9 +30,8 @@ public static class StatusText {
         // w toku: faza i postep sa w PrewarmStatus; w fazie filmow miniatury sa juz gotowe
         if (Prewarm.Running && !video) a.Add(Boot.PrewarmStatus);
         else {
-            if (ph != "gotowe" || Prewarm.Total == 0)
-                a.Add(L.FU("stan: {0}", ph.Length == 0 ? L.U("czeka") : video ? L.U("gotowe") : Server.PhaseText(ph)));
-            if (!video && Prewarm.Total > 0) a.Add(L.FU("gotowe {0} z {1}", N(Prewarm.Done), N(Prewarm.Total)));
+            // Done/Total naleza do fazy, ktora szla ostatnia (czesto filmy 720p) - tu ich nie pokazujemy
+            a.Add(L.FU("stan: {0}", ph.Length == 0 ? L.U("czeka") : video ? L.U("gotowe") : Server.PhaseText(ph)));
             if (!Prewarm.Running) a.Add(Boot.PrewarmStatus);   // tylko chmura (bez fazy)
         }
         if (global::TravelGallery.Thumbs.Generated > 0) a.Add(L.FU("zrobionych teraz {0}", N(global::TravelGallery.Thumbs.Generated)));

@@ -869,7 +869,7 @@ async function openTrash() {
   const box = $('#trashList');
   let j;
   try { j = await api('/api/trash'); } catch (e) { box.textContent = e.message; return; }
-  const es = (j.entries || []).slice().reverse();
+  const es = j.entries || [];
   $('#trashSum').textContent = t('trashSum', es.length);
   $('#trashEmpty').disabled = !es.length;
   const tb = h('table', { className: 'list' });
