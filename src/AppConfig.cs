@@ -21,6 +21,7 @@ namespace TravelGallery
         public bool UpdateCheck = true;
         public string LastUpdateCheck = "";
         public string Site = "";
+        public string Nominatim = "";
 
         public void CopyPrefs(AppConfig from)
         {
@@ -29,6 +30,7 @@ namespace TravelGallery
             UpdateCheck = from.UpdateCheck;
             LastUpdateCheck = from.LastUpdateCheck;
             Site = from.Site;
+            Nominatim = from.Nominatim;
         }
 
         // ---- locations -------------------------------------
@@ -76,6 +78,7 @@ namespace TravelGallery
                 c.UpdateCheck = Json.GetBool(o, "updateCheck", true);
                 c.LastUpdateCheck = Json.GetStr(o, "lastUpdateCheck", "");
                 c.Site = Json.GetStr(o, "site", "");
+                c.Nominatim = Json.GetStr(o, "nominatim", "");
                 // A config without both a library and a data path counts as absent, so the caller
                 // falls back to first-run.
                 return c.Library.Length > 0 && c.Data.Length > 0 ? c : null;
@@ -100,6 +103,7 @@ namespace TravelGallery
             if (!UpdateCheck) w.Prop("updateCheck", false);
             if (!string.IsNullOrEmpty(LastUpdateCheck)) w.Prop("lastUpdateCheck", LastUpdateCheck);
             if (!string.IsNullOrEmpty(Site)) w.Prop("site", Site);
+            if (!string.IsNullOrEmpty(Nominatim)) w.Prop("nominatim", Nominatim);
             w.EndObj();
             // The file is written in place with no temp file, so a failure mid-write can leave it
             // unreadable, and Load then returns null.

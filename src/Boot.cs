@@ -30,6 +30,9 @@ namespace TravelGallery
             // Licencja
             Licence.Load();
             Geo.Load();   // lokalizacje zlaczone z kolekcja GPS na bazie zdjecia
+            // The place-name server from "nominatim" in gallery.json, taken once as Updates.Start takes "site".
+            AppConfig ac = AppConfig.Load();
+            if (ac != null && !string.IsNullOrEmpty(ac.Nominatim)) Geo.Nominatim = ac.Nominatim;
             // Edycja osi czasu Google - poprawki usera + zadanie dokladania lokalizacji
             // w tle, dzialajace miedzy restartami
             GoogleTimeline.Start();

@@ -73,6 +73,8 @@ public static class Geo {
     // Internet jest uzywany tylko do nazw miejscowosci i tylko dla zdjec ktore
     // maja wspolrzedne. Zdjecie bez geolokalizacji nie robi nic na zewnatrz.
     public static bool Enabled = true;
+    // Adres serwera nazw miejsc; "nominatim" w gallery.json go zmienia (Boot, przy starcie).
+    public static string Nominatim = "https://nominatim.openstreetmap.org";
     static DateTime _autoBlockedUntil = DateTime.MinValue;
 
     // klucz kratki
@@ -395,7 +397,7 @@ public static class Geo {
     public static GeoCell Reverse(double lat, double lon, int zoom) {
         // Invariant culture keeps a dot as the decimal mark in the URL. Five decimals is about 1 m
         // of precision.
-        string url = "https://nominatim.openstreetmap.org/reverse?format=jsonv2" +
+        string url = Nominatim.TrimEnd('/') + "/reverse?format=jsonv2" +
             "&lat=" + lat.ToString("0.#####", CultureInfo.InvariantCulture) +
             "&lon=" + lon.ToString("0.#####", CultureInfo.InvariantCulture) +
             "&zoom=" + zoom.ToString(CultureInfo.InvariantCulture) +

@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for the maker's site: the address in the "site" setting of gallery.json (AppConfig.Site,
-# TileProxy.SiteBase, Updates.Site), which cannot be reached here. It serves only what the program calls:
+# TileProxy.SiteBase, Updates.Site), and for the place-name server (Nominatim): the address in the "nominatim"
+# setting (AppConfig.Nominatim, Geo.Nominatim); neither can be reached here. It serves only what the program calls:
 #   GET  /tiles.php             TileProxy.Refresh: web/vendor/tiles-default.json with every "url" pointed at
 #                               this server's tile proxy (http://<Host>/tile/<id>/{z}/{x}/{y}.png)
 #   GET  /tile/<id>/Z/X/Y.png   the site's tile proxy (TileProxy.ViaProxy / IsProxied)
@@ -9,6 +10,8 @@
 #   POST /stats.php             UsageStats.Send: JSON body, appended to DATA/stats.jsonl
 #   POST /log.php               AppLog.Send: gzip'd JSON body, appended to DATA/log.jsonl
 #   GET  /download.php?info=1   Updates.Check: {"version": VERSION}
+#   GET  /reverse?lat=..&lon=.. Geo.Reverse: {"address":{"country": NAME}} for the country of web/vendor/world.geo.json
+#                               whose polygon holds the point, {"error":"Unable to geocode"} for a point in none
 # Start: python3 stubs/site.py --port 8790 --version 1.0.31 --data /tmp/site-data   (binds 127.0.0.1)
 import argparse
 import datetime
@@ -22,7 +25,8 @@ import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-DEFAULTS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "web", "vendor", "tiles-default.json")
+VENDOR = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "web", "vendor")
+DEFAULTS = os.path.join(VENDOR, "tiles-default.json")
 TILE = re.compile(r"^(?:/tile/([a-z0-9-]+))?/(\d+)/(\d+)/(\d+)\.png$")
 ARGS = None
 
@@ -41,6 +45,27 @@ def tile(z, x, y):
     line = bytes(c // 2 for c in fill)
     row = line + fill * 255
     return png(256, 256, [line * 256] + [row] * 255)
+
+
+def inside(lon, lat, ring):
+    # Even-odd rule: a ray from the point to the east crosses the ring's edges an odd number of times.
+    odd = False
+    for (x1, y1), (x2, y2) in zip(ring, ring[1:] + ring[:1]):
+        if (y1 > lat) != (y2 > lat) and lon < x1 + (lat - y1) * (x2 - x1) / (y2 - y1):
+            odd = not odd
+    return odd
+
+
+def country(lat, lon):
+    with open(os.path.join(VENDOR, "world.geo.json"), encoding="utf-8") as f:
+        features = json.load(f)["features"]
+    for feat in features:
+        geom = feat["geometry"]
+        polygons = geom["coordinates"] if geom["type"] == "MultiPolygon" else [geom["coordinates"]]
+        # Even-odd over every ring, so a hole (an inner ring) leaves its points outside.
+        if sum(inside(lon, lat, ring) for poly in polygons for ring in poly) % 2:
+            return feat["properties"]["name"]
+    return None
 
 
 def store(name, body):
@@ -77,6 +102,9 @@ class Site(BaseHTTPRequestHandler):
             return self.json(200, root)
         if url.path == "/download.php" and query.get("info") == ["1"]:
             return self.json(200, {"version": ARGS.version})
+        if url.path == "/reverse":
+            name = country(float(query["lat"][0]), float(query["lon"][0]))
+            return self.json(200, {"address": {"country": name}} if name else {"error": "Unable to geocode"})
         m = TILE.match(url.path)
         if m:
             z, x, y = int(m.group(2)), int(m.group(3)), int(m.group(4))
@@ -103,7 +131,7 @@ class Site(BaseHTTPRequestHandler):
 
 def main():
     global ARGS
-    ap = argparse.ArgumentParser(description="stand-in for the maker's site")
+    ap = argparse.ArgumentParser(description="stand-in for the maker's site and the place-name server")
     ap.add_argument("--port", type=int, default=8790)
     ap.add_argument("--version", required=True, help="version that download.php?info=1 reports")
     ap.add_argument("--data", default="./stub-data", help="folder for the posted stats and logs")

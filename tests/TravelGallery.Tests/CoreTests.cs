@@ -1,7 +1,10 @@
 using System;
+using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using TravelGallery;
 using Xunit;
@@ -164,6 +167,64 @@ namespace TravelGallery.Tests
                 File.WriteAllText(Cfg.GeoFile, before);
                 Geo.Load();
                 L.Ui = ui;
+            }
+        }
+
+        // Place names from the server that "nominatim" in gallery.json names: a town's cells get "country, town",
+        // a sea photo's cells are kept without a name and counted as failures.
+        [Fact]
+        public void PlaceNamesAskNominatimSettingAndReachGeocacheAndPayload()
+        {
+            Gallery.Start();
+            WaitGeo();
+            var nominatim = new HttpListener();
+            string url = "http://127.0.0.1:" + Gallery.FreePort();
+            nominatim.Prefixes.Add(url + "/");
+            nominatim.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext c;
+                    try { c = nominatim.GetContext(); } catch { return; }
+                    // in Nominatim's shape: a town on land, no address at sea (the sea photo is at 30 N)
+                    bool land = double.Parse(c.Request.QueryString["lat"], CultureInfo.InvariantCulture) > 35;
+                    Gallery.Reply(c, c.Request.Url.AbsolutePath == "/reverse" ? 200 : 404, "application/json", Encoding.UTF8.GetBytes(land
+                        ? "{\"address\":{\"city\":\"Roma\",\"country\":\"Italia\"}}" : "{\"error\":\"Unable to geocode\"}"));
+                }
+            }) { IsBackground = true }.Start();
+            string gallery = AppConfig.FilePath, config = File.ReadAllText(gallery), before = File.Exists(Cfg.GeoFile) ? File.ReadAllText(Cfg.GeoFile) : "{}";
+            string server = Geo.Nominatim;
+            bool geo = Geo.Enabled;
+            try
+            {
+                AppConfig c = AppConfig.Load();
+                c.Nominatim = url + "/";
+                c.Save();
+                Geo.Nominatim = AppConfig.Load().Nominatim;   // as Boot takes it at start
+                MediaItem sea = LibraryRouteTests.Add("t-t2core/sea.jpg", Gallery.Jpeg(640, 480, Color.Aqua, new DateTime(2022, 8, 1, 15, 0, 0), 30.0, -40.0, 1));
+                Geo.Enabled = true;
+                Geo.StartAsync();
+                WaitGeo();
+
+                var cells = Json.GetObj(Json.ParseObj(File.ReadAllText(Cfg.GeoFile)), "cells");
+                Assert.Equal("Roma", Json.GetStr(Json.GetObj(cells, Geo.CityKey(41.9, 12.5)), "n", null));
+                Assert.Equal("Italia", Json.GetStr(Json.GetObj(cells, Geo.CountryKey(41.9, 12.5)), "k", null));
+                Assert.Empty(Json.GetObj(cells, Geo.CityKey(30.0, -40.0)));
+                Assert.Empty(Json.GetObj(cells, Geo.CountryKey(30.0, -40.0)));
+                Assert.Equal(2, Geo.Progress.Failures);
+                Assert.Null(Geo.Progress.Error);
+                Assert.Equal("Italia, Roma", Json.GetStr(LibraryRouteTests.InPayload(Gallery.Item("2023/Rome/rome1.jpg").Id), "place", null));
+                Assert.Null(Json.Get(LibraryRouteTests.InPayload(sea.Id), "place"));
+            }
+            finally
+            {
+                File.WriteAllText(gallery, config);
+                Geo.Nominatim = server;
+                Geo.Enabled = geo;
+                File.WriteAllText(Cfg.GeoFile, before);
+                Geo.Load();
+                nominatim.Close();
             }
         }
 

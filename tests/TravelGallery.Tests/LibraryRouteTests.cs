@@ -306,7 +306,7 @@ namespace TravelGallery.Tests
         }
 
         // Writes a file into the library and scans, as the program would find it.
-        static MediaItem Add(string rel, byte[] data)
+        internal static MediaItem Add(string rel, byte[] data)
         {
             Gallery.Start();
             Gallery.WaitScan();
@@ -328,7 +328,7 @@ namespace TravelGallery.Tests
 
         static string Error(Dictionary<string, object> o) { return Json.GetStr(o, "error", null); }
 
-        static Dictionary<string, object> InPayload(string id)
+        internal static Dictionary<string, object> InPayload(string id)
         {
             return Json.GetObjList(J("GET", "/api/payload", null, 200), "items").FirstOrDefault(i => Json.GetStr(i, "id", "") == id);
         }
