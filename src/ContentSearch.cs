@@ -186,7 +186,9 @@ namespace TravelGallery
                 while (Interlocked.Exchange(ref _again, 0) == 1 && Want && !Pause) Work();
             }
             catch (Exception e) { Error = e.Message; State = "error"; Logger.Error(L.FU("szukanie po treści: {0}", e.Message)); }
-            finally { Interlocked.Exchange(ref _run, 0); }
+            // A Kick that came after the last check of _again but before _run was reset started
+            // no thread, so it is repeated here.
+            finally { Interlocked.Exchange(ref _run, 0); if (Volatile.Read(ref _again) == 1) Kick(); }
         }
 
         static void Work()

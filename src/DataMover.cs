@@ -125,8 +125,11 @@ namespace TravelGallery
 
                 Phase = "usuwanie starych kopii";
                 // Originals are deleted only after every folder was verified; a failure here
-                // leaves verified copies in both places.
-                foreach (string n in _copied) Directory.Delete(Path.Combine(oldDir, n), true);
+                // leaves verified copies in both places, so the rollback no longer removes them:
+                // a half-deleted original still exists but is no longer whole.
+                string[] verified = _copied.ToArray();
+                _copied.Clear();
+                foreach (string n in verified) Directory.Delete(Path.Combine(oldDir, n), true);
 
                 Phase = "kosz: ścieżki";
                 // Rewritten in the new location because data has already been moved or copied

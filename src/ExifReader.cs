@@ -179,6 +179,7 @@ namespace TravelGallery
             // latitude and longitude were found.
             double gpsLat = double.NaN, gpsLon = double.NaN;
             long gpsAltRef0 = 0;
+            bool altBelow = false;
             for (int i = 0; i < count; i++)
             {
                 int e = entries + i * 12;
@@ -206,8 +207,9 @@ namespace TravelGallery
                         // Tag 0x014A holds the SubIFDs offset even though the variable is named
                         // for GPS altitude; it is followed as kind 4 at the end of this method,
                         // only for IFD0, so previews in SubIFDs compete with IFD1 for the largest
-                        // thumbnail.
-                        case 0x014A: gpsAltRef0 = ReadOffset(buf, tiffBase, le, type, cnt, voff); break; // SubIFDs (RAW previews)
+                        // thumbnail. With two or more SubIFDs the field points at their offset
+                        // list, and the first of them is taken.
+                        case 0x014A: gpsAltRef0 = U32(buf, ValuePos(buf, tiffBase, le, type, cnt, voff), le); break; // SubIFDs (RAW previews)
                         case 0x0201: thumbOffset = ReadOffset(buf, tiffBase, le, type, cnt, voff); break;      // ThumbnailOffset
                         case 0x0202: thumbLength = (int)ReadNum(buf, tiffBase, le, type, cnt, voff, 0); break; // ThumbnailLength
                         case 0x0100: if (info.Width == 0) info.Width = (int)ReadNum(buf, tiffBase, le, type, cnt, voff, 0); break;  // ImageWidth
@@ -237,6 +239,7 @@ namespace TravelGallery
                         case 0x0002: gpsLat = ReadDms(buf, tiffBase, le, type, cnt, voff); break;
                         case 0x0003: lonRef = ReadAscii(buf, tiffBase, le, type, cnt, voff); break;
                         case 0x0004: gpsLon = ReadDms(buf, tiffBase, le, type, cnt, voff); break;
+                        case 0x0005: altBelow = ReadNum(buf, tiffBase, le, type, cnt, voff, 0) == 1; break; // GPSAltitudeRef
                         case 0x0006: info.Alt = ReadRational(buf, tiffBase, le, type, cnt, voff, 0); break; // GPSAltitude
                     }
                 }
@@ -262,6 +265,8 @@ namespace TravelGallery
                 }
             }
 
+            // Altitude reference 1 means below sea level.
+            if (kind == 2 && altBelow) info.Alt = -info.Alt;
             if (kind == 2 && !double.IsNaN(gpsLat) && !double.IsNaN(gpsLon))
             {
                 // A signed value is built from the reference letter: S and W give negative
@@ -300,7 +305,7 @@ namespace TravelGallery
             {
                 case 1: case 2: case 6: case 7: return 1;
                 case 3: case 8: return 2;
-                case 4: case 9: case 11: return 4;
+                case 4: case 9: case 11: case 13: return 4;
                 case 5: case 10: case 12: return 8;
                 // Unknown types count as one byte, so their size and inline check still give a
                 // defined result.

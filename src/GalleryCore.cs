@@ -158,13 +158,14 @@ public static class Geo {
 
     // Scala zmiany z dysku (inny skaner). True gdy doszlo cos nowego.
     public static bool ReloadIfChanged() {
-        // The stamp is read outside the lock. A change that lands in between is picked up on the
-        // next call.
-        if (DiskStamp() == _stamp) return false;
+        // The stamp is read outside the lock and before the file. A change that lands in between
+        // is picked up on the next call.
+        long stamp = DiskStamp();
+        if (stamp == _stamp) return false;
         Dictionary<string, GeoCell> disk = ReadDisk();
         int added = 0;
         lock (Sync) {
-            _stamp = DiskStamp();
+            _stamp = stamp;
             foreach (KeyValuePair<string, GeoCell> kv in disk) {
                 // Memory wins on a key conflict. Only cells this process does not have yet are
                 // taken from disk.

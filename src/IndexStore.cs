@@ -33,8 +33,8 @@ namespace TravelGallery
             }
             catch { }
             // The legacy file is added separately, so it is listed even when it lies outside
-            // IndexDir.
-            if (File.Exists(Cfg.LegacyIndexFile)) l.Add(Cfg.LegacyIndexFile);
+            // IndexDir, and only once when it lies inside.
+            if (File.Exists(Cfg.LegacyIndexFile) && !l.Contains(Cfg.LegacyIndexFile)) l.Add(Cfg.LegacyIndexFile);
             // Deterministic order: Directory.GetFiles does not promise one, and the merger's
             // tie-breaks must not either.
             l.Sort(StringComparer.OrdinalIgnoreCase);
@@ -90,13 +90,14 @@ namespace TravelGallery
             }
         }
 
-        // Every OTHER machine, individually (callers need per-machine adoption state).
+        // Every OTHER machine that is not retired, individually (callers need per-machine
+        // adoption state).
         public static List<MediaIndex> LoadOthers()
         {
             List<MediaIndex> l = new List<MediaIndex>();
             lock (L)
             {
-                foreach (string f in OtherFiles())
+                foreach (string f in FreshOtherFiles())
                 {
                     long stamp;
                     try { stamp = File.GetLastWriteTimeUtc(f).Ticks ^ new FileInfo(f).Length; }

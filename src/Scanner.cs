@@ -287,7 +287,8 @@ namespace TravelGallery
                             {
                                 if (Repair(peer, fi, local, noProbe)) Interlocked.Increment(ref repaired);
                                 bag.Add(peer);
-                                if (prev == null) Interlocked.Increment(ref added); else Interlocked.Increment(ref updated);
+                                if (prev == null) Interlocked.Increment(ref added);
+                                else { Interlocked.Increment(ref updated); Thumbs.Invalidate(peer.Id); }
                             }
                             else if (!local)
                             {
@@ -471,7 +472,7 @@ namespace TravelGallery
                 m.Width = tw;
                 m.Height = th;
                 if (!double.IsNaN(lat)) m.SetFileGeo(lat, lon);
-                if (tg > DateTime.MinValue) { m.Taken = tg; m.DateSrc = "exif"; }
+                if (tg.Year >= MinYear) { m.Taken = tg; m.DateSrc = "exif"; }
             }
             else
             {

@@ -317,9 +317,9 @@ namespace TravelGallery
                 case 2: flip = true; break;
                 case 3: angle = 180; break;
                 case 4: angle = 180; flip = true; break;
-                case 5: angle = 90; flip = true; break;
+                case 5: angle = 270; flip = true; break;
                 case 6: angle = 90; break;
-                case 7: angle = 270; flip = true; break;
+                case 7: angle = 90; flip = true; break;
                 case 8: angle = 270; break;
             }
             BitmapSource s = src;

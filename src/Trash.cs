@@ -17,10 +17,11 @@ namespace TravelGallery
         public static string Mode = "kosz";
 
         /// <summary>
-        /// Pack = 1 matches the shell's 32-bit struct layout; field order must stay as declared for
-        /// SHFileOperation to read it.
+        /// Default packing matches the shell's 64-bit struct layout, and in a 32-bit process the
+        /// fields up to fFlags fall where its 1-byte packing puts them; field order must stay as
+        /// declared for SHFileOperation to read it.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct SHFILEOPSTRUCT
         {
             public IntPtr hwnd;

@@ -20,6 +20,7 @@ namespace TravelGallery
         public static string Latest;
         public static string Error;
         public static volatile bool Checking;
+        private static readonly object Sync = new object();
         public static DateTime LastCheck = DateTime.MinValue;
         private static readonly TimeSpan Every = TimeSpan.FromHours(24);
 
@@ -74,8 +75,8 @@ namespace TravelGallery
 
         public static void CheckAsync(bool manual)
         {
-            // Checking is tested without a lock, so two callers can both pass; Check tests it
-            // again before setting it.
+            // Checking is tested without a lock, so two callers can both pass; Check tests and
+            // sets it under a lock, so only one of them fetches.
             if (Checking) return;
             var t = new Thread(delegate() { Check(manual); });
             t.IsBackground = true;
@@ -84,8 +85,7 @@ namespace TravelGallery
 
         private static void Check(bool manual)
         {
-            if (Checking) return;
-            Checking = true;
+            lock (Sync) { if (Checking) return; Checking = true; }
             try
             {
                 string json = Fetch(InfoUrl);

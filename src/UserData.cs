@@ -139,7 +139,7 @@ namespace TravelGallery
                 _stamp = DiskStamp();
                 if (!File.Exists(Cfg.UserFile)) return;
                 Dictionary<string, object> root = Json.ParseObj(File.ReadAllText(Cfg.UserFile, Encoding.UTF8));
-                if (root == null) return;
+                if (root == null) throw new FormatException(L.U("niepoprawny JSON"));
                 Dictionary<string, object> items = Json.GetObj(root, "items");
                 Dictionary<string, UserItem> ni = new Dictionary<string, UserItem>(StringComparer.OrdinalIgnoreCase);
                 if (items != null) foreach (KeyValuePair<string, object> kv in items)
@@ -186,7 +186,12 @@ namespace TravelGallery
                 // leaves the previous state untouched.
                 lock (Lock) { Items = ni; Folders = nf; _home = nh; }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The unreadable file is kept aside before the next save replaces it.
+                Logger.Warn("user.json: " + ex.Message);
+                try { File.Copy(Cfg.UserFile, Cfg.UserFile + ".uszkodzony", true); } catch { }
+            }
         }
 
         public static void Save(bool force)
@@ -194,8 +199,8 @@ namespace TravelGallery
             lock (Lock)
             {
                 if (!_dirty && !force) return;
-                // The flag is cleared before writing; if the write fails, the catch swallows it
-                // and the changes are not retried until the next edit or a forced save.
+                // The flag is cleared before writing; if the write fails, the catch sets it again
+                // so the next save retries the changes.
                 _dirty = false;
                 try
                 {
@@ -252,7 +257,7 @@ namespace TravelGallery
                     // our own save for another writer's.
                     _stamp = DiskStamp();
                 }
-                catch { }
+                catch (Exception ex) { _dirty = true; Logger.Warn("user.json: " + ex.Message); }
             }
         }
     }

@@ -268,6 +268,10 @@ namespace TravelGallery
                 try { outSize = new FileInfo(PathFor(m.Id)).Length; } catch { continue; }
                 // kopia niewiele mniejsza od oryginalu jest zbedna
                 if (m.Size <= 0 || outSize < m.Size * 0.9) continue;
+                // FitsAsIs does not know the codecs: as in Ensure, a copy made because the
+                // original is not H.264/AAC stays.
+                string vc, ac; int pw, ph;
+                if (bocx) { Probe(Cfg.FullPath(m.Rel), out vc, out ac, out pw, out ph); if (!KeepOriginal(m, vc, ac, shortSide)) continue; }
                 // A marker replaces the copy only when FitsAsIs holds. Otherwise the video is no
                 // longer Ready and will be converted again.
                 try { File.Delete(PathFor(m.Id)); if (bocx) WriteMarker(m); freedBytes += outSize; removed++; } catch { }

@@ -33,7 +33,7 @@ namespace TravelGallery
                 _fsw.EnableRaisingEvents = true;
                 Enabled = true;
             }
-            catch { Enabled = false; }
+            catch (Exception ex) { Enabled = false; Logger.Warn("watcher: " + ex.Message); }
         }
 
         public static void Stop()
@@ -41,7 +41,7 @@ namespace TravelGallery
             try
             {
                 if (_fsw != null) { _fsw.EnableRaisingEvents = false; _fsw.Dispose(); _fsw = null; }
-                if (_timer != null) { _timer.Dispose(); _timer = null; }
+                lock (Sync) { if (_timer != null) { _timer.Dispose(); _timer = null; } }
             }
             catch { }
             Enabled = false;
@@ -76,8 +76,7 @@ namespace TravelGallery
         /// </summary>
         private static void Fire(object state)
         {
-            Logger.Info(L.FU("wykryto zmiany w folderze ({0}) - skan", PendingChanges));
-            PendingChanges = 0;
+            Logger.Info(L.FU("wykryto zmiany w folderze ({0}) - skan", Interlocked.Exchange(ref PendingChanges, 0)));
             if (!Scanner.IsScanning) Scanner.StartAsync(false);
         }
     }

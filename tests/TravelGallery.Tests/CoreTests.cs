@@ -125,14 +125,28 @@ namespace TravelGallery.Tests
                 Assert.Equal(50, h.Radius);
                 Assert.True(h.Merge);
 
-                // a broken file leaves what is in memory
-                File.WriteAllText(Cfg.UserFile, "{\"items\":{\"" + rel + "\":{\"fav\":fals");
+                // a broken file leaves what is in memory and is kept aside before a save replaces it
+                string broken = "{\"items\":{\"" + rel + "\":{\"fav\":fals";
+                File.WriteAllText(Cfg.UserFile, broken);
                 UserData.Load();
                 Assert.True(UserData.Get(rel).Fav);
                 Assert.True(UserData.GetHome().Merge);
+                UserData.Save(true);
+                Assert.Equal(broken, File.ReadAllText(Cfg.UserFile + ".uszkodzony"));
+
+                // a save that cannot write is made by the next one
+                Directory.CreateDirectory(Cfg.UserFile + ".tmp");
+                UserData.GetOrAdd(rel).Note = "drugi zapis";
+                UserData.MarkDirty();
+                UserData.Save(false);
+                Directory.Delete(Cfg.UserFile + ".tmp");
+                UserData.Save(false);
+                Assert.Contains("drugi zapis", File.ReadAllText(Cfg.UserFile));
             }
             finally
             {
+                if (Directory.Exists(Cfg.UserFile + ".tmp")) Directory.Delete(Cfg.UserFile + ".tmp");
+                File.Delete(Cfg.UserFile + ".uszkodzony");
                 File.WriteAllText(Cfg.UserFile, before);
                 UserData.Load();
             }
@@ -267,6 +281,34 @@ namespace TravelGallery.Tests
             Assert.False(Cfg.IsInsideRoot(Cfg.Root + "2" + Path.DirectorySeparatorChar + "x.jpg"));
             Assert.True(Cfg.IsInsideRoot(Cfg.Root));
             Assert.Null(Cfg.FullPath(""));
+        }
+
+        // Moving the data folder by copying: an original that cannot be deleted whole (a file marked
+        // immutable, so this needs root) leaves the checked copy in the new folder.
+        [Fact]
+        public void DataMoveThatCannotDeleteAnOriginalKeepsTheCheckedCopy()
+        {
+            Gallery.Start();
+            string dir = Path.Combine(Path.GetTempPath(), "tg-move-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string from = Path.Combine(dir, "old"), to = Path.Combine(dir, "new"), held = Path.Combine(from, "data", "b.tsv");
+            Directory.CreateDirectory(Path.Combine(from, "data"));
+            File.WriteAllText(Path.Combine(from, "data", "a.json"), "a");
+            File.WriteAllText(held, "b");
+            int Chattr(string flag) { var p = System.Diagnostics.Process.Start("chattr", flag + " \"" + held + "\""); p.WaitForExit(); return p.ExitCode; }
+            DataMover.ForceCopy = true;
+            try
+            {
+                Assert.Equal(0, Chattr("+i"));
+                Assert.NotNull(DataMover.Move(from, to, Gallery.Root, Gallery.Root));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(to, "data", "a.json")));
+                Assert.Equal("b", File.ReadAllText(Path.Combine(to, "data", "b.tsv")));
+            }
+            finally
+            {
+                DataMover.ForceCopy = false;
+                Chattr("-i");
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

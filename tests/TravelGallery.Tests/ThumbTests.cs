@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -38,6 +39,33 @@ namespace TravelGallery.Tests
             }
         }
 
+        // A RAW file with two or more SubIFDs lists their offsets elsewhere; the first one holds the preview.
+        [Fact]
+        public void RawPreviewIsFoundInTheFirstOfSeveralSubIfds()
+        {
+            byte[] preview = Gallery.Jpeg(160, 120, Color.Red, null, null, null, 1);
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(new byte[] { (byte)'I', (byte)'I', 42, 0 }); w.Write(8);
+            // IFD0 at 8: SubIFDs, two of type IFD, listed at 26
+            w.Write((ushort)1); w.Write((ushort)0x014A); w.Write((ushort)13); w.Write(2); w.Write(26); w.Write(0);
+            w.Write(34); w.Write(64);
+            // 34: the preview's offset (82) and length; 64: the raw image's IFD
+            w.Write((ushort)2); w.Write((ushort)0x0201); w.Write((ushort)4); w.Write(1); w.Write(82);
+            w.Write((ushort)0x0202); w.Write((ushort)4); w.Write(1); w.Write(preview.Length); w.Write(0);
+            w.Write((ushort)1); w.Write((ushort)0x0100); w.Write((ushort)4); w.Write(1); w.Write(6000); w.Write(0);
+            w.Write(preview);
+            string path = Path.Combine(Path.GetTempPath(), "t15-" + Guid.NewGuid().ToString("N") + ".nef");
+            File.WriteAllBytes(path, ms.ToArray());
+            try
+            {
+                ExifInfo ex = ExifReader.Read(path);
+                Assert.Equal(82, ex.ThumbOffset);
+                Assert.Equal(preview, ExifReader.ExtractEmbeddedThumb(path, ex));
+            }
+            finally { File.Delete(path); }
+        }
+
         [Fact]
         public void VideoIsIndexedThroughFfprobeAndGetsFfmpegPoster()
         {
@@ -68,6 +96,42 @@ namespace TravelGallery.Tests
             Assert.Equal(240, v.Height);
             // the frame keeps its own width under 400 (the grey placeholder would be 400x300)
             using (Bitmap b = Fresh(v, 400)) Assert.Equal(new Size(320, 240), b.Size);
+        }
+
+        // A copy hardly smaller than its MP4 original gives way to the original only when that is H.264/AAC.
+        [Fact]
+        public void VideoCopyOfAnOriginalInAnotherCodecIsKeptByTidy()
+        {
+            Gallery.Start();
+            const string rel = "t-tidy/mpeg4.mp4";
+            string copy = Video.PathFor(MediaItem.MakeId(rel)), full = Path.Combine(Gallery.Root, "t-tidy", "mpeg4.mp4");
+            string tmp = Path.Combine(Path.GetTempPath(), "t15-" + Guid.NewGuid().ToString("N") + ".mp4");
+            var p = Process.Start(new ProcessStartInfo(Cfg.FfmpegPath,
+                "-loglevel error -y -f lavfi -i testsrc=size=320x240:rate=10 -t 4 -c:v mpeg4 \"" + tmp + "\"") { UseShellExecute = false });
+            Assert.True(p.WaitForExit(60000) && p.ExitCode == 0);
+            // the copy is there before the original, so the 720p pass finds the video ready
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(tmp, copy, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            File.Move(tmp, full);
+            try
+            {
+                Gallery.WaitScan();
+                Scanner.Run(false);
+                MediaItem v = Gallery.Item(rel);
+                Assert.True(Video.FitsAsIs(v));
+                long freed; int dropped;
+                Video.Tidy(new List<MediaItem> { v }, out freed, out dropped);
+                Assert.True(Video.Has(v));
+                Assert.False(Video.NotNeeded(v));
+            }
+            finally
+            {
+                File.Delete(full);
+                File.Delete(copy);
+                File.Delete(Video.MarkerFor(MediaItem.MakeId(rel)));
+                Scanner.Run(false);
+            }
         }
     }
 }
