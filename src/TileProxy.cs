@@ -39,7 +39,7 @@ namespace TravelGallery
 
         private static volatile bool _siteOk;
 
-        private static System.Collections.Generic.Dictionary<string, long> _folders;
+        private static Dictionary<string, long> _folders;
 
         private static long _size = -1L;
         private static readonly TimeSpan Every = TimeSpan.FromHours(6);
