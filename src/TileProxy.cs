@@ -31,7 +31,7 @@ namespace TravelGallery
         private static long _written;
         private static int _pruning;
 
-        private static System.Threading.Timer _timer;
+        private static Timer _timer;
 
         private static long _tried;
 
@@ -145,7 +145,7 @@ namespace TravelGallery
             if (_list.Count == 0 && !File.Exists(ListFile) && builtIn != null)
                 _list = builtIn;
             // The first tick runs at once, then every 6 hours.
-            _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.Zero, Every);
+            _timer = new Timer(_ => Tick(), null, TimeSpan.Zero, Every);
         }
 
         private static bool IsProxied(string url)
