@@ -76,7 +76,7 @@ namespace TravelGallery
                 // Falls back to the default site when there is no exe path or no site configured.
                 // The trailing '/' is trimmed so that appended paths do not get a double slash.
                 AppConfig config = Program.ExePath != null ? AppConfig.Load() : null;
-                string site = config != null && !string.IsNullOrEmpty(config.Site) ? config.Site : "https://gallery.example";
+                string site = config != null && !string.IsNullOrEmpty(config.Site) ? config.Site : Updates.DefaultSite;
                 return site.TrimEnd('/');
             }
         }
