@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 namespace TravelGallery
 {
-    // A2's v2 configuration file (spec section 10): library/data/marker + lang / updates / site,
+    // The v2 configuration file: library/data/marker + lang / updates / site,
     // so those prefs survive the library moves that used to trigger the first-run wizard. 
     public class AppConfig
     {
@@ -12,7 +12,7 @@ namespace TravelGallery
         public string Data = "";
         public string MoveFrom = "";
         public string MoveFromLib = "";
-        // Carried across library changes (spec 10.2). Defaults mirror Load's parse fallbacks so
+        // Carried across library changes. Defaults mirror Load's parse fallbacks so
         // a config missing one of these behaves exactly as one that explicitly set the default.
         public string Lang = "";
         /// <summary>
