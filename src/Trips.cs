@@ -235,7 +235,7 @@ namespace TravelGallery
         /// </summary>
         static bool Parallel(List<int> pts, List<int> trip, List<MediaItem> items)
         {
-            int near = 0, p = 0;
+            int far = 0, p = 0;
             for (int c = 0; c < pts.Count; c++)
             {
                 MediaItem a = items[pts[c]];
@@ -244,10 +244,10 @@ namespace TravelGallery
                 {
                     MediaItem b = items[trip[j]];
                     if ((b.Taken - a.Taken).TotalHours > 3) break;
-                    if (Km(b.Lat, b.Lon, a.Lat, a.Lon) > ParallelKm) { near++; break; }
+                    if (Km(b.Lat, b.Lon, a.Lat, a.Lon) > ParallelKm) { far++; break; }
                 }
             }
-            return near >= 3 && near * 4 >= pts.Count;
+            return far >= 3 && far * 4 >= pts.Count;
         }
 
         /// <summary>
