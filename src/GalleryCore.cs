@@ -367,8 +367,8 @@ public static class Geo {
         // The lock is held across the sleep, so parallel callers queue up. The gap is 1100 ms
         // rather than 1000 as a margin over the one-request-per-second limit.
         lock (typeof(Geo)) {
-            double wait = (DateTime.UtcNow - _lastRequest).TotalMilliseconds;
-            if (wait < 1100) Thread.Sleep((int)(1100 - wait));
+            double elapsed = (DateTime.UtcNow - _lastRequest).TotalMilliseconds;
+            if (elapsed < 1100) Thread.Sleep((int)(1100 - elapsed));
             _lastRequest = DateTime.UtcNow;
         }
     }
