@@ -386,7 +386,7 @@ public static class Geo {
             req.Headers.Add("Accept-Language", (L.Ui == "pl") ? "pl,en" : "en,pl");
             req.Timeout = 20000;
             req.ReadWriteTimeout = 20000;
-            req.AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate;
+            req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse()) {
                 using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8)) {
                     return r.ReadToEnd();
