@@ -190,9 +190,9 @@ public static class GoogleTimeline
       if (c.MinT != long.MaxValue) { st.From = c.MinT; st.To = c.MaxT; }
       stats.Add(st);
     }
-    Dictionary<string, FileStat> stats0 = new Dictionary<string, FileStat>();
-    foreach (FileStat s in stats) stats0[s.Name.ToLowerInvariant()] = s;
-    _stats = stats0;
+    Dictionary<string, FileStat> byName = new Dictionary<string, FileStat>();
+    foreach (FileStat s in stats) byName[s.Name.ToLowerInvariant()] = s;
+    _stats = byName;
     List<long[]> pts = c.FinishPoints();
     List<GVisit> vis = c.FinishVisits();
 
