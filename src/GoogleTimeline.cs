@@ -1167,10 +1167,10 @@ public static class GoogleTimeline
 
         Dictionary<string, object> seg = Obj(d, "activitySegment");
         if (seg == null) return;
-        long f2, t2;
-        Duration(Obj(seg, "duration"), out f2, out t2);
+        long segFrom, segTo;
+        Duration(Obj(seg, "duration"), out segFrom, out segTo);
         Dictionary<string, object> s = Obj(seg, "startLocation"), e = Obj(seg, "endLocation");
-        if (s != null) _c.Point(f2, E7(Num(s, "latitudeE7", double.NaN)), E7(Num(s, "longitudeE7", double.NaN)), Collector.FPath);
+        if (s != null) _c.Point(segFrom, E7(Num(s, "latitudeE7", double.NaN)), E7(Num(s, "longitudeE7", double.NaN)), Collector.FPath);
         Dictionary<string, object> raw = Obj(seg, "simplifiedRawPath");
         List<object> pts = raw != null && raw.ContainsKey("points") ? raw["points"] as List<object> : null;
         if (pts != null && pts.Count > 0)
@@ -1189,7 +1189,7 @@ public static class GoogleTimeline
           // bez punktow trasy: punkty z `waypointPath` rozlozone rowno w czasie odcinka
           Dictionary<string, object> wp = Obj(seg, "waypointPath");
           var ways = wp != null && wp.ContainsKey("waypoints") ? wp["waypoints"] as List<object> : null;
-          if (ways != null && ways.Count > 0 && t2 > f2)
+          if (ways != null && ways.Count > 0 && segTo > segFrom)
           {
             for (int i = 0; i < ways.Count; i++)
             {
@@ -1197,12 +1197,12 @@ public static class GoogleTimeline
               if (w == null) continue;
               // Waypoints are spread evenly inside the segment without touching its ends, for
               // example 3 points over 0..40 minutes fall at 10, 20 and 30.
-              long t = f2 + (t2 - f2) * (i + 1) / (ways.Count + 1);
+              long t = segFrom + (segTo - segFrom) * (i + 1) / (ways.Count + 1);
               _c.Point(t, E7(Num(w, "latE7", double.NaN)), E7(Num(w, "lngE7", double.NaN)), Collector.FPath);
             }
           }
         }
-        if (e != null) _c.Point(t2, E7(Num(e, "latitudeE7", double.NaN)), E7(Num(e, "longitudeE7", double.NaN)), Collector.FPath);
+        if (e != null) _c.Point(segTo, E7(Num(e, "latitudeE7", double.NaN)), E7(Num(e, "longitudeE7", double.NaN)), Collector.FPath);
       }
 
       private static void Duration(Dictionary<string, object> dur, out long from, out long to)
