@@ -838,17 +838,17 @@ public class MainWindow : Form {
         var held = new List<Control>();
         Hold(_main, held);
         try {
-        int left = Math.Max(Th.S(RightMin), (int)(cw * RightPart));
-        if (Math.Abs(_main.ColumnStyles[1].Width - (left + Th.S(14))) > 0.5f)
-            _main.ColumnStyles[1].Width = left + Th.S(14);
-        int w = Math.Max(Th.S(300), cw - left - Th.S(14));
+        int right = Math.Max(Th.S(RightMin), (int)(cw * RightPart));
+        if (Math.Abs(_main.ColumnStyles[1].Width - (right + Th.S(14))) > 0.5f)
+            _main.ColumnStyles[1].Width = right + Th.S(14);
+        int w = Math.Max(Th.S(300), cw - right - Th.S(14));
         int lw = w - Th.S(30);
         foreach (var l in new[] { _lLibFacts, _lRoot, _lIdx })
             l.MaximumSize = new Size(lw, 0);
         int half = Math.Max(Th.S(140), (lw - Th.S(10)) / 2 - Th.S(64));
         foreach (var t in new[] { _tScan, _tThumbs, _tVideo, _tGeo, _tContent })
             t.Status.MaximumSize = new Size(half, 0);
-        int nw = left - Th.S(30);
+        int nw = right - Th.S(30);
         _lNetWarn.MaximumSize = new Size(nw, 0);
         if (_lUpdate != null)
             _lUpdate.MaximumSize = new Size(nw - Th.S(42), 0);
