@@ -24,7 +24,7 @@ namespace TravelGallery
         class Draft { public string Lib, Name, Loc, Lang; public bool LocFollows, NameTouched; }
         Draft _relang;
         string _lang;
-        System.Windows.Forms.ComboBox _cLang;
+        ComboBox _cLang;
 
         // Shows the dialog again after each language change; OK → the new AppConfig
         // (null on Cancel/window close).
