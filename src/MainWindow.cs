@@ -202,11 +202,10 @@ public class MainWindow : Form {
     }
 
     ContextMenuStrip DropMenu() {
-        var m = new ContextMenuStrip {
+        return new ContextMenuStrip {
             Renderer = new DarkMenu(), ForeColor = Th.Txt, BackColor = Th.Bg3,
             ShowImageMargin = false, ShowItemToolTips = true
         };
-        return m;
     }
 
     static ToolStripItem Item(ContextMenuStrip m, string text, string tip, EventHandler on) {
