@@ -32,9 +32,9 @@ namespace TravelGallery
             _src = new SentencePiece(Path.Combine(dir, "opus-pl-en-source.spm"));
             _tgt = new SentencePiece(Path.Combine(dir, "opus-pl-en-target.spm"));
 
-            var bytes = File.ReadAllText(Path.Combine(dir, "opus-pl-en-vocab.json"), Encoding.UTF8);
+            var json = File.ReadAllText(Path.Combine(dir, "opus-pl-en-vocab.json"), Encoding.UTF8);
             int max = 0;
-            foreach (var kv in Json.ParseObj(bytes))
+            foreach (var kv in Json.ParseObj(json))
             {
                 int id = Convert.ToInt32(kv.Value);
                 _vocab[kv.Key] = id;
