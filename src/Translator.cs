@@ -103,14 +103,14 @@ namespace TravelGallery
             // </s> na końcu źródła
             ids[pieces.Count] = EosId;
             long T = ids.Length;
-            var src = new long[T];
+            var mask = new long[T];
             // Every source position is real text, so the mask is all ones.
-            for (int i = 0; i < T; i++) src[i] = 1;
+            for (int i = 0; i < T; i++) mask[i] = 1;
 
             // koder raz dla całego źródła – dekoder potem zna pełen kontekst
             long[] shE;
             var henc = _enc.Run(new[] { new OrtIn("input_ids", ids, new long[] { 1, T }),
-                new OrtIn("attention_mask", src, new long[] { 1, T }) }, "last_hidden_state", out shE);
+                new OrtIn("attention_mask", mask, new long[] { 1, T }) }, "last_hidden_state", out shE);
             // Poszukiwanie zachłanne, dekoder liczony od zera na każdym kroku.
             var dec = new List<long> { PadId };
             double scn = 0; int n = 0;
@@ -118,7 +118,7 @@ namespace TravelGallery
             {
                 var d = dec.ToArray();
                 long[] shl;
-                var pred = _dec.Run(new[] { new OrtIn("encoder_attention_mask", src, new long[] { 1, T }),
+                var pred = _dec.Run(new[] { new OrtIn("encoder_attention_mask", mask, new long[] { 1, T }),
                     new OrtIn("input_ids", d, new long[] { 1, d.Length }),
                     new OrtIn("encoder_hidden_states", henc, shE) }, "logits", out shl);
                 // log_softmax najlepszego tokenu na ostatniej pozycji
