@@ -47,7 +47,7 @@ namespace TravelGallery
         }
 
         public static bool AutoKick = true;
-        static readonly object VideoCount = new object();
+        static readonly object VideoCountLock = new object();
 
         /// Filmy te same co WantVideos w Serverze (flaga w ustawieniach)
         /// + możliwość wstrzymania w panelu bez zmiany ustawień
@@ -442,7 +442,7 @@ namespace TravelGallery
         {
             long z = 0;
             try { z = new FileInfo(Video.PathFor(m.Id)).Length; } catch { }
-            lock (VideoCount) { ready++; bytes += z; VideoReady = ready; VideoBytes = bytes; }
+            lock (VideoCountLock) { ready++; bytes += z; VideoReady = ready; VideoBytes = bytes; }
         }
 
         static bool WaitForSpace(long size)
