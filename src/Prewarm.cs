@@ -349,10 +349,10 @@ namespace TravelGallery
         {
             if (Video.Possible() && Server.WantVideos && !VideoCancel)
             {
-                long freed; int remo;
+                long freed; int dropped;
                 // Tidying runs only when videos can and should be made; the counting below runs
                 // even without ffmpeg so the panel shows totals.
-                Video.Tidy(items, out freed, out remo);
+                Video.Tidy(items, out freed, out dropped);
             }
             var need = new HashSet<string>(StringComparer.Ordinal);
             var local = new List<MediaItem>(); var cloud = new List<MediaItem>();
