@@ -62,7 +62,7 @@ namespace TravelGallery
             float sc = max > 0f ? max / 127f : 1f;
             var q = new sbyte[Dim];
             for (int i = 0; i < Dim; i++)
-                q[i] = (sbyte)Math.Max(-127, Math.Min(127, (int)Math.Round((double)(v[i] / sc))));
+                q[i] = (sbyte)Math.Max(-127, Math.Min(127, (int)Math.Round(v[i] / sc)));
             lock (this)
             {
                 Add(id, sc, q);
