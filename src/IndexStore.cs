@@ -69,11 +69,11 @@ namespace TravelGallery
 
         private sealed class Entry { public long Stamp; public MediaIndex Idx; }
         private static readonly Dictionary<string, Entry> Cache = new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase);
-        private static readonly object L = new object();
+        private static readonly object Lk = new object();
 
         public static MediaIndex LoadFile(string file)
         {
-            lock (L)
+            lock (Lk)
             {
                 long stamp;
                 // The cache key mixes write ticks with length by XOR; a change to either one
@@ -95,7 +95,7 @@ namespace TravelGallery
         public static List<MediaIndex> LoadOthers()
         {
             List<MediaIndex> l = new List<MediaIndex>();
-            lock (L)
+            lock (Lk)
             {
                 foreach (string f in FreshOtherFiles())
                 {
@@ -152,7 +152,7 @@ namespace TravelGallery
                 if (File.Exists(dest)) File.Delete(dest);
                 File.Move(Cfg.LegacyIndexFile, dest);
                 // The cached copy is dropped so later loads cannot still serve the retired file.
-                lock (L) { Cache.Remove(Cfg.LegacyIndexFile); }
+                lock (Lk) { Cache.Remove(Cfg.LegacyIndexFile); }
             }
             catch { }
         }
