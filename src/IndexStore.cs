@@ -134,7 +134,7 @@ namespace TravelGallery
             return sb.ToString();
         }
 
-        // The closing v3 act (spec S3): once a per-machine index has been saved, the broken
+        // The closing v3 act: once a per-machine index has been saved, the broken
         // legacy.tsv must never be consulted again or its stale beliefs revive. Renaming
         // beats deleting when uncertain; volume.json and exact.json are untouched — they
         // served the durable Exact layer and remain useful as an in-app read-back of the old
