@@ -11,7 +11,7 @@ namespace TravelGallery
         public string Id;
         public string Rel;       // relative path with '/' separators
         public string Kind;      // "image" or "video"
-        public System.DateTime Taken = DateTime.MinValue;
+        public DateTime Taken = DateTime.MinValue;
         public string DateSrc = "";
         public double Lat = Double.NaN;
         public double Lon = Double.NaN;
