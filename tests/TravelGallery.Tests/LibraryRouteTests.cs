@@ -11,7 +11,7 @@ using Xunit;
 namespace TravelGallery.Tests
 {
     /// <summary>
-    /// The free jobs of the web gallery (issue 3) through the running server over HTTP.
+    /// The free jobs of the web gallery through the running server over HTTP.
     /// Own files live under t-routes/ of the shared library.
     /// </summary>
     public class LibraryRouteTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace TravelGallery.Tests
 {
     /// <summary>
-    /// Issue 4: the Premium routes stay shut without a purchase; behind the check the project's own classes
+    /// The Premium routes stay shut without a purchase; behind the check the project's own classes
     /// (Trips, UserData, GoogleTimeline, Scanner.ApplyLocations, Countries) are called directly; map tiles through
     /// the running server's free routes. The licence is never touched.
     /// </summary>
