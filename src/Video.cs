@@ -251,10 +251,10 @@ namespace TravelGallery
             foreach (var m in items)
             {
                 if (m == null || m.Kind != "v") continue;
-                bool bocx = FitsAsIs(m);
+                bool fits = FitsAsIs(m);
                 // A marker whose video no longer fits by scanner data is removed, so Ensure checks
                 // that video again.
-                if (!bocx && NotNeeded(m))
+                if (!fits && NotNeeded(m))
                 {
                     try { File.Delete(MarkerFor(m.Id)); markersDropped++; } catch { }
                 }
@@ -271,10 +271,10 @@ namespace TravelGallery
                 // FitsAsIs does not know the codecs: as in Ensure, a copy made because the
                 // original is not H.264/AAC stays.
                 string vc, ac; int pw, ph;
-                if (bocx) { Probe(Cfg.FullPath(m.Rel), out vc, out ac, out pw, out ph); if (!KeepOriginal(m, vc, ac, shortSide)) continue; }
+                if (fits) { Probe(Cfg.FullPath(m.Rel), out vc, out ac, out pw, out ph); if (!KeepOriginal(m, vc, ac, shortSide)) continue; }
                 // A marker replaces the copy only when FitsAsIs holds. Otherwise the video is no
                 // longer Ready and will be converted again.
-                try { File.Delete(PathFor(m.Id)); if (bocx) WriteMarker(m); freedBytes += outSize; removed++; } catch { }
+                try { File.Delete(PathFor(m.Id)); if (fits) WriteMarker(m); freedBytes += outSize; removed++; } catch { }
             }
             if (removed > 0)
                 Logger.Info(L.FU("filmy 720p: skasowano {0} zbednych kopii ({1} GB)", removed.ToString(CultureInfo.InvariantCulture), (freedBytes / 1024.0 / 1024.0 / 1024.0).ToString("0.0", CultureInfo.InvariantCulture)));
