@@ -178,7 +178,7 @@ namespace TravelGallery
             // NaN marks a coordinate as not yet read, so a position is stored only when both
             // latitude and longitude were found.
             double gpsLat = double.NaN, gpsLon = double.NaN;
-            long gpsAltRef0 = 0;
+            long subIfd = 0;
             bool altBelow = false;
             for (int i = 0; i < count; i++)
             {
@@ -204,12 +204,12 @@ namespace TravelGallery
                             break;
                         case 0x8769: exifIfd = ReadOffset(buf, tiffBase, le, type, cnt, voff); break;
                         case 0x8825: gpsIfd = ReadOffset(buf, tiffBase, le, type, cnt, voff); break; // GPSInfo
-                        // Tag 0x014A holds the SubIFDs offset even though the variable is named
-                        // for GPS altitude; it is followed as kind 4 at the end of this method,
+                        // Tag 0x014A holds the SubIFDs offset, kept in subIfd;
+                        // it is followed as kind 4 at the end of this method,
                         // only for IFD0, so previews in SubIFDs compete with IFD1 for the largest
                         // thumbnail. With two or more SubIFDs the field points at their offset
                         // list, and the first of them is taken.
-                        case 0x014A: gpsAltRef0 = U32(buf, ValuePos(buf, tiffBase, le, type, cnt, voff), le); break; // SubIFDs (RAW previews)
+                        case 0x014A: subIfd = U32(buf, ValuePos(buf, tiffBase, le, type, cnt, voff), le); break; // SubIFDs (RAW previews)
                         case 0x0201: thumbOffset = ReadOffset(buf, tiffBase, le, type, cnt, voff); break;      // ThumbnailOffset
                         case 0x0202: thumbLength = (int)ReadNum(buf, tiffBase, le, type, cnt, voff, 0); break; // ThumbnailLength
                         case 0x0100: if (info.Width == 0) info.Width = (int)ReadNum(buf, tiffBase, le, type, cnt, voff, 0); break;  // ImageWidth
@@ -290,7 +290,7 @@ namespace TravelGallery
             }
 
             // SubIFD, usually pointing at a large embedded preview in RAW files
-            if (gpsAltRef0 > 0 && kind == 0) { long a = 0, b = 0, c = 0; ParseIfd(buf, tiffBase, fileBase, le, gpsAltRef0, info, 4, ref a, ref b, ref c); }
+            if (subIfd > 0 && kind == 0) { long a = 0, b = 0, c = 0; ParseIfd(buf, tiffBase, fileBase, le, subIfd, info, 4, ref a, ref b, ref c); }
         }
 
         /// <summary>
