@@ -123,7 +123,7 @@ namespace TravelGallery
             fs.Position = 0;
             // Only the first 1 MiB is parsed; IFDs or values placed beyond it read as out of range
             // and are silently dropped.
-            int take = (int)Math.Min(fs.Length, 1024L * 1024L);
+            int take = (int)Math.Min(fs.Length, MaxTiffBuffer);
             var buf = new byte[take];
             ReadFull(fs, buf, 0, take);
             ParseTiff(buf, 0, 0, info);
@@ -485,7 +485,7 @@ namespace TravelGallery
                     else if ((b0 == 0x49 && b1 == 0x49) || (b0 == 0x4D && b1 == 0x4D))
                     {
                         fs.Position = 0;
-                        int take = (int)Math.Min(fs.Length, 1024L * 1024L);
+                        int take = (int)Math.Min(fs.Length, MaxTiffBuffer);
                         var buf = new byte[take];
                         ReadFull(fs, buf, 0, take);
                         DumpTiff(buf, 0, rows);
