@@ -55,7 +55,7 @@ namespace TravelGallery
                 if (IsPinned(a)) return FreeNever;
                 if (IsCloudOnly(a)) return FreeDone;
                 if (!IsInSync(path)) return FreeLater;
-                return SetFileAttributesW(path, ((uint)a & ~0x00080000u) | AttrUnpinned) ? FreeDone : FreeLater;
+                return SetFileAttributesW(path, ((uint)a & ~(uint)AttrPinned) | AttrUnpinned) ? FreeDone : FreeLater;
             } catch { }
             return FreeNever;
         }
@@ -88,7 +88,7 @@ namespace TravelGallery
             try {
                 FileAttributes a = File.GetAttributes(path);
                 if (IsPinned(a)) return false;
-                return SetFileAttributesW(path, ((uint)a & ~0x00100000u) | AttrPinned);
+                return SetFileAttributesW(path, ((uint)a & ~(uint)AttrUnpinned) | AttrPinned);
             } catch { return false; }
         }
 
