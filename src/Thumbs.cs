@@ -27,8 +27,8 @@ namespace TravelGallery
 
         // ОГРАНИЧЕНИЕ: не больше 2 одновременных загрузок облачных файлов —
         // остальные ждут своей очереди.
-        private static readonly System.Threading.Semaphore CloudGate =
-            new System.Threading.Semaphore(2, 2);
+        private static readonly Semaphore CloudGate =
+            new Semaphore(2, 2);
 
         #region Выбор размера и путь кеша
 
@@ -142,7 +142,7 @@ namespace TravelGallery
                 // пишем через временный файл → атомарно, битый кеш не остается
                 try
                 {
-                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(cache));
+                    Directory.CreateDirectory(Path.GetDirectoryName(cache));
                     // The random suffix keeps concurrent writers of the same cache path from
                     // sharing a temp file; a reader never sees a half-written JPEG because only a
                     // complete file is moved into place.
@@ -505,7 +505,7 @@ namespace TravelGallery
                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;
                 psi.RedirectStandardError = true;
-                psi.StandardOutputEncoding = System.Text.Encoding.UTF8;
+                psi.StandardOutputEncoding = Encoding.UTF8;
                 string json;
                 using (Process p = Process.Start(psi))
                 {
