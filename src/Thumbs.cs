@@ -530,7 +530,7 @@ namespace TravelGallery
                     // 1980..2099 are treated as unset.
                     if (!string.IsNullOrEmpty(ct) && DateTime.TryParse(ct,
                         CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out dt)
-                        && dt.Year >= 1980 && dt.Year < 2100)
+                        && dt.Year >= Scanner.MinYear && dt.Year < 2100)
                     {
                         // created stays DateTime.MinValue when no usable date is found.
                         created = dt.ToLocalTime();
