@@ -341,8 +341,7 @@ namespace TravelGallery
                     prog.Removed = removed;
                     items.Items.Sort(delegate (MediaItem a, MediaItem b)
                     {
-                        var c = string.Compare(a.Rel, b.Rel, StringComparison.OrdinalIgnoreCase);
-                        return c;
+                        return string.Compare(a.Rel, b.Rel, StringComparison.OrdinalIgnoreCase);
                     });
                     items.Rebuild();
                     items.BuiltAt = DateTime.Now;
@@ -467,8 +466,7 @@ namespace TravelGallery
                 double lat, lon;
                 DateTime tg;
                 int tw, th;
-                double secs = Thumbs.ProbeVideoDuration(fi.FullName, out lat, out lon, out tg, out tw, out th);
-                m.Duration = secs;
+                m.Duration = Thumbs.ProbeVideoDuration(fi.FullName, out lat, out lon, out tg, out tw, out th);
                 m.Width = tw;
                 m.Height = th;
                 if (!double.IsNaN(lat)) m.SetFileGeo(lat, lon);
