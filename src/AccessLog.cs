@@ -21,7 +21,7 @@ namespace TravelGallery
         public const int KeepDays = 90;    // dzienne zliczenia starsze niż to znikają z pliku
 
         static readonly object Lk = new object();
-        static readonly object W = new object();          // zapis pliku
+        static readonly object FileLock = new object();          // zapis pliku
         static readonly Dictionary<string, AccessIp> _ips = new Dictionary<string, AccessIp>(StringComparer.OrdinalIgnoreCase);
         static readonly SortedDictionary<string, int> _days = new SortedDictionary<string, int>(StringComparer.Ordinal);
         static long _total;
@@ -145,7 +145,7 @@ namespace TravelGallery
                 _since = DateTime.Now;
                 _dirty = true;
             }
-            // The Flush call happens outside Lk, because Flush takes Lk itself before taking W.
+            // The Flush call happens outside Lk, because Flush takes Lk itself before taking FileLock.
             Flush();
             Logger.Info(L.U("wyczyszczono liste odmow dostepu"));
         }
@@ -313,9 +313,9 @@ namespace TravelGallery
                 s = w.ToString();
             }
 
-            // The separate lock W serialises file writes without holding Lk, so Record is not
+            // The separate lock FileLock serialises file writes without holding Lk, so Record is not
             // blocked by disk I/O.
-            lock (W)
+            lock (FileLock)
             {
                 try
                 {
