@@ -161,13 +161,13 @@ namespace TravelGallery
             catch { }
             // The Trips field is the fallback. It is replaced by a fresh detection when a scan
             // snapshot has items.
-            int ph = 0, pn = 0, ug = Trips;
+            int ph = 0, pn = 0, trips = Trips;
             try
             {
                 var snap = Scanner.Current;
                 if (snap != null && snap.Items.Count > 0)
                 {
-                    try { HomeInfo home; ug = TravelGallery.Trips.Detect(snap, UserData.GetHome(), out home).Count; } catch { }
+                    try { HomeInfo home; trips = TravelGallery.Trips.Detect(snap, UserData.GetHome(), out home).Count; } catch { }
                     foreach (var m in snap.Items)
                         if (m.Kind != "v") { if (m.HasGeo) ph++; else pn++; }
                     w.Prop("photos_geo", ph).Prop("photos_nogeo", pn);
@@ -176,7 +176,7 @@ namespace TravelGallery
                 }
             }
             catch { }
-            if (ug >= 0) w.Prop("trips", ug);
+            if (trips >= 0) w.Prop("trips", trips);
             long used;
             lock (Lock) used = _tilesUsed;
             // The reported total is capped at 100,000,000.
