@@ -292,11 +292,11 @@ namespace TravelGallery
             {
                 if (File.Exists(PendingFile))
                 {
-                    var obj = Json.ParseObj(File.ReadAllText(PendingFile));
-                    if (obj != null)
+                    var stored = Json.ParseObj(File.ReadAllText(PendingFile));
+                    if (stored != null)
                         lock (Lock)
                         {
-                            foreach (var kv in obj)
+                            foreach (var kv in stored)
                             {
                                 var arr = kv.Value as object[];
                                 // Entries that are not exactly three numbers are skipped.
