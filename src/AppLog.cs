@@ -211,7 +211,7 @@ namespace TravelGallery
             catch { }
         }
 
-        static readonly Regex PrivRx = new Regex(AppLog.PrivOpen + @"[^" + AppLog.PrivClose + "]*" + AppLog.PrivClose, RegexOptions.None);
+        static readonly Regex PrivRx = new Regex(PrivOpen + @"[^" + PrivClose + "]*" + PrivClose, RegexOptions.None);
         public const char PrivOpen = '\u0001';
         public const char PrivClose = '\u0002';
         static readonly Regex QueryRx = new Regex(@"(https?://[^\s?#""'<>]+)\?[^\s""'<>]*");
