@@ -140,7 +140,7 @@ namespace TravelGallery
                 if (od != null && Directory.Exists(Path.Combine(od, "Zdjęcia"))) pics = Path.Combine(od, "Zdjęcia");
                 else if (od != null && Directory.Exists(Path.Combine(od, "Pictures"))) pics = Path.Combine(od, "Pictures");
                 _lib.Text = pics; _loc.Text = pics;
-                DetectExisting();
+                SuggestDataName();
             }
             // The draft is applied after the defaults so that it overrides them. The defaults
             // still run first because _cur and the draft may disagree only in what the user typed.
@@ -150,33 +150,33 @@ namespace TravelGallery
 
             // While _filling is set, the text handlers skip their side effects, so the code's own
             // writes to _loc and _name are not taken as user edits: writing _loc here does not
-            // recompute _locFollowsLib, and DetectExisting's rename does not set _nameTouched.
+            // recompute _locFollowsLib, and SuggestDataName's rename does not set _nameTouched.
             _lib.TextChanged += delegate
             {
                 if (_filling) return;
                 _filling = true;                      // default data name/location follow the photo folder, unless touched
                 if (_locFollowsLib) _loc.Text = _lib.Text;
-                if (!_nameTouched) DetectExisting();
+                if (!_nameTouched) SuggestDataName();
                 _filling = false;
-                Refresh2();
+                RefreshInfo();
             };
-            // The rename made by DetectExisting runs under _filling, so it does not count as a
+            // The rename made by SuggestDataName runs under _filling, so it does not count as a
             // user edit.
-            _name.TextChanged += delegate { if (!_filling) _nameTouched = true; Refresh2(); };
+            _name.TextChanged += delegate { if (!_filling) _nameTouched = true; RefreshInfo(); };
             _loc.TextChanged += delegate
             {
                 if (_filling) return;
                 // The follow flag is recomputed from the text rather than cleared, so typing the
                 // library path back in reattaches the location to the photo folder.
                 _locFollowsLib = string.Equals(_loc.Text.Trim().TrimEnd('\\', '/'), _lib.Text.Trim().TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
-                Refresh2();
+                RefreshInfo();
             };
-            Refresh2();
+            RefreshInfo();
         }
 
         protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); Th.DarkTitle(Handle); }
 
-        void DetectExisting()
+        void SuggestDataName()
         {
             if (_lib.Text.Trim().Length > 0)
                 _name.Text = "TravelGalleryData";
@@ -233,7 +233,7 @@ namespace TravelGallery
             catch { }
             return cloud;
         }
-        void Refresh2()
+        void RefreshInfo()
         {
             string data = DataPath();
             _path.Text = L.FU("Folder danych: {0}", data ?? "—");
@@ -242,7 +242,7 @@ namespace TravelGallery
             _info.ForeColor = w ? Th.Warn : Th.Txt2;
         }
 
-        public string Validate2()
+        public string ValidationError()
         {
             string lib = LibraryPath(), data = DataPath();
             if (lib == null || !Directory.Exists(lib)) return L.U("Folder ze zdjęciami nie istnieje.");
@@ -258,7 +258,7 @@ namespace TravelGallery
 
         void Confirm()
         {
-            string v = Validate2();
+            string v = ValidationError();
             if (v != null) { MessageBox.Show(this, v, "Travel Gallery", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             // Data outside the library is allowed, but only after explicit confirmation, since
             // phone access through OneDrive then stops working.
