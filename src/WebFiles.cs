@@ -33,14 +33,14 @@ namespace TravelGallery
         public static bool Embedded { get { return Get("index.html") != null; } }
 
         private static readonly Dictionary<string, byte[]> _cache = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        private static readonly object L = new object();
+        private static readonly object Lk = new object();
 
         public static byte[] Get(string rel)
         {
             // Resource names always use forward slashes with a "web/" prefix, so "\css\a.css" and
             // "/css/a.css" both become "web/css/a.css". A null rel throws here, before the lock.
             string name = "web/" + rel.Replace('\\', '/').TrimStart('/');
-            lock (L)
+            lock (Lk)
             {
                 byte[] hit;
                 if (_cache.TryGetValue(name, out hit)) return hit;
