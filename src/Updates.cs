@@ -161,7 +161,7 @@ namespace TravelGallery
             // where the runtime lacks the value.
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             // TLS 1.3, where the runtime knows it
-            try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)12288; } catch { }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls13; } catch { }
         }
 
         /// <summary>
