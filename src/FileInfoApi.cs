@@ -237,10 +237,10 @@ public static class FileInfoApi {
     static void Predict(int w, int h, out int ow, out int oh) {
         ow = w; oh = h;
         int shortSide = Math.Min(w, h);
-        if (shortSide <= 720) return;
-        double sc = 720.0 / shortSide;
-        if (w >= h) { oh = 720; ow = Even((int)Math.Round(w * sc)); }
-        else { ow = 720; oh = Even((int)Math.Round(h * sc)); }
+        if (shortSide <= Video.MaxShortSide) return;
+        double sc = (double)Video.MaxShortSide / shortSide;
+        if (w >= h) { oh = Video.MaxShortSide; ow = Even((int)Math.Round(w * sc)); }
+        else { ow = Video.MaxShortSide; oh = Even((int)Math.Round(h * sc)); }
     }
 
     /// <summary>
