@@ -10,7 +10,7 @@ namespace TravelGallery
         // Stable ID: hash of Rel (lowercase), see MakeId.
         public string Id;
         public string Rel;       // relative path with '/' separators
-        public string Kind;      // "image" or "video"
+        public string Kind;      // "p" (photo) or "v" (video)
         public DateTime Taken = DateTime.MinValue;
         public string DateSrc = "";
         public double Lat = Double.NaN;

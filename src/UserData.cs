@@ -37,10 +37,10 @@ namespace TravelGallery
     {
         public string Mode = "auto";     // auto | manual | off
         public double Lat = double.NaN, Lon = double.NaN;
-        public double Radius = 100;      // metres
+        public double Radius = 100;      // kilometres
         public bool Merge;
         /// <summary>
-        /// The default home, auto mode with a 100 m radius, is not written, so the file carries no
+        /// The default home, auto mode with a 100 km radius, is not written, so the file carries no
         /// home section until the user changes it.
         /// </summary>
         public bool IsDefault { get { return Mode == "auto" && Radius == 100 && !Merge; } }
